@@ -4,7 +4,6 @@ using Common.FunctionsHelper;
 using Common.Helper;
 using Common.Helper.Extention;
 using Common.Model;
-using Common.Model.Core;
 using Common.Model.Imports;
 using DbManager;
 using DbManager.DbOperatons;
@@ -92,27 +91,6 @@ namespace Server.SF_CeDiManager
             _quaredorDepMap.Add("SERVIZIO", 96);
             _quaredorDepMap.Add("PROS.SERV.", 96);
             _quaredorDepMap.Add("FUORIASS", 99);
-        }
-
-        private void run()
-        {
-            // Runs on a pool thread so OnStartup returns at once.
-            Task.Run(() =>
-            {
-                // _continue is volatile so that the value Stop sets from another thread is seen
-                // here.
-                while (_continue)
-                {
-                    // The first pass runs five minutes after startup. Stop takes effect only after
-                    // the current sleep and pass have ended.
-                    Thread.Sleep(300000);
-                    processImportBuffer();
-
-                    /* CUSTOM */
-                    checkCustom_Ditron();
-
-                }
-            });
         }
 
         #region ProcessImportBuffer

@@ -1,17 +1,10 @@
 using Common.Enum;
-using Common.Enum.VariazioniCosto;
 using Common.Helper;
 using Common.Helper.Extention;
-using Common.Helper.Interface;
 using Common.Model;
 using Common.Model.Imports;
-using Common.Model.Listini;
-using DbManager.Csv;
 using DbManager.DbOperatons;
 using DbManager.Interfaces;
-using DbManager.Logic;
-using DbManager.Models;
-using DbManager.TypedTables;
 using StandardHelper;
 using System;
 using System.Collections.Generic;
@@ -56,13 +49,13 @@ namespace Server.SF_CeDiManager
 
             if (File.Exists(_serverConfig.CeDiImportPromoFilePath))
             {
-                importCdsPromo(_serverConfig.CeDiImportPromoFilePath);
+                importFenvavelPromo(_serverConfig.CeDiImportPromoFilePath);
             }
             else if (Directory.Exists(_serverConfig.CeDiImportPromoFilePath))
             {
                 foreach (var path in Directory.GetFiles(_serverConfig.CeDiImportPromoFilePath, "*.txt"))
                 {
-                    importCdsPromo(path);
+                    importFenvavelPromo(path);
                 }
             }
 
@@ -72,13 +65,13 @@ namespace Server.SF_CeDiManager
 
             if (File.Exists(_serverConfig.CeDiImportDocumentsFilePath))
             {
-                importCdsDocs(_serverConfig.CeDiImportDocumentsFilePath);
+                importFenvavelDocs(_serverConfig.CeDiImportDocumentsFilePath);
             }
             else if (Directory.Exists(_serverConfig.CeDiImportDocumentsFilePath))
             {
                 foreach (var path in Directory.GetFiles(_serverConfig.CeDiImportDocumentsFilePath, "*.txt"))
                 {
-                    importCdsDocs(path);
+                    importFenvavelDocs(path);
                 }
             }
 

@@ -1,14 +1,10 @@
 using Common.Enum;
 using Common.Helper;
 using Common.Helper.Extention;
-using Common.Helper.Lang;
 using Common.Model;
 using Common.Model.Filter;
 using Common.Model.Imports;
-using DbManager.Db;
 using DbManager.Interfaces;
-using Helper;
-using Helper.Docs;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using System;

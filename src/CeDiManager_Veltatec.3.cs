@@ -1,12 +1,10 @@
 using Common.Enum;
 using Common.Helper;
 using Common.Helper.Extention;
-using Common.Helper.Interface;
 using Common.Model;
 using Common.Model.Imports;
 using DbManager.DbOperatons;
 using DbManager.Interfaces;
-using DbManager.Managers.Items;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,0 +1,69 @@
+using Common.Enum;
+using Common.Helper;
+using Common.Model;
+using Common.Model.Filter;
+using Common.Model.Imports;
+using DbManager.Interfaces;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace DbManager.DbOperatons
+{
+    public class DbItems : IDbItems
+    {
+        public bool AddOrUpdateImportModel(ImportItemModel[] models) => add(models);
+
+        public bool AddOrUpdateImportModel(ImportBarcodeModel[] models) => add(models);
+
+        public bool AddOrUpdateImportModel(ImportPromoModel[] models) => add(models);
+
+        public bool AddOrUpdateImportModel(ImportDocumentModel[] models) => add(models);
+
+        public bool AddOrUpdateImportModel(ImportRifattModel[] models) => add(models);
+
+        private bool add<T>(T[] models) where T : ImportModel
+        {
+            try
+            {
+                using (var db = new DatabaseEntities(true, 180))
+                {
+                    db.Set<T>().AddRange(models);
+                    db.SaveChanges();
+                }
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex);
+                return false;
+            }
+        }
+
+        public void ProcessImport(ImportType type)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void DeleteOldImport()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void DeletePromoFromItemCode(IEnumerable<string> itemCodes)
+        {
+            var codes = itemCodes.ToList();
+            using (var db = new DatabaseEntities(true, 180))
+            {
+                db.Promotions.RemoveRange(db.Promotions.Where(p => codes.Contains(p.Reference)));
+                db.SaveChanges();
+            }
+        }
+
+        public ItemModel GetItem(ItemsFilter filter)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
