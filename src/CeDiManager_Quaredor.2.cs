@@ -335,7 +335,7 @@ namespace Server.SF_CeDiManager
                     var workbook = new HSSFWorkbook(stream, true);
                     var sheet = workbook.GetSheetAt(0) as HSSFSheet;
 
-                    for (var i = 1; i < sheet.LastRowNum; i++)
+                    for (var i = 1; i <= sheet.LastRowNum; i++)
                     {
                         var row = sheet.GetRow(i) as HSSFRow;
                         var brand = row.GetCell(2).StringCellValue.Trim().Split(' ')[0];

@@ -3,6 +3,7 @@ using Common.GlobalProperties;
 using Common.Model;
 using DbManager.DbOperatons;
 using Microsoft.EntityFrameworkCore;
+using NPOI.HSSF.UserModel;
 using Server.SF_CeDiManager;
 using System;
 using System.IO;
@@ -80,6 +81,53 @@ namespace Tests
         }
 
         /// <summary>
+        /// A fixed-width line: each text at its zero-based column, spaces between.
+        /// </summary>
+        protected static string Fixed(int length, params (int At, string Text)[] fields)
+        {
+            var line = new string(' ', length).ToCharArray();
+            foreach (var (at, text) in fields)
+            {
+                text.CopyTo(0, line, at, text.Length);
+            }
+
+            return new string(line);
+        }
+
+        /// <summary>
+        /// An .xls workbook whose first sheet holds the rows: strings as text cells, doubles as
+        /// numeric cells.
+        /// </summary>
+        protected string Xls(string name, params object[][] rows)
+        {
+            var workbook = new HSSFWorkbook();
+            var sheet = workbook.CreateSheet();
+            for (var r = 0; r < rows.Length; r++)
+            {
+                var row = sheet.CreateRow(r);
+                for (var c = 0; c < rows[r].Length; c++)
+                {
+                    if (rows[r][c] is double number)
+                    {
+                        row.CreateCell(c).SetCellValue(number);
+                    }
+                    else if (rows[r][c] is string text)
+                    {
+                        row.CreateCell(c).SetCellValue(text);
+                    }
+                }
+            }
+
+            var path = Path.Combine(Dir, name);
+            using (var stream = System.IO.File.Create(path))
+            {
+                workbook.Write(stream);
+            }
+
+            return path;
+        }
+
+        /// <summary>
         /// Waits for the passes to archive the file, and gives its archived copy. A config to
         /// send is sent again while waiting, since OnStartup may still load the stored one.
         /// </summary>
@@ -98,6 +146,19 @@ namespace Tests
             // The error file is written just after the move.
             Thread.Sleep(500);
             return Directory.GetFiles(archive, Path.GetFileName(path) + "_*.old").Single();
+        }
+
+        /// <summary>
+        /// Waits for the file to be archived in the folder, and checks the event recorded under
+        /// headerKey with its error count, and that the error file is there when it counts any.
+        /// </summary>
+        protected void Imported(string path, string folder, string headerKey, int errors)
+        {
+            Archived(path, folder);
+            var name = Path.GetFileName(path);
+            var recorded = Rows<EventModel>().Single(e => e.HeaderKey == headerKey && e.HeaderParams[0] == name);
+            Assert.Equal(errors.ToString(), recorded.HeaderParams[1]);
+            Assert.Equal(errors > 0, System.IO.File.Exists(path + ".error"));
         }
 
         protected static void Wait(Func<bool> condition)

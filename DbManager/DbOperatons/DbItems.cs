@@ -4,6 +4,7 @@ using Common.Model;
 using Common.Model.Filter;
 using Common.Model.Imports;
 using DbManager.Interfaces;
+using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -61,9 +62,27 @@ namespace DbManager.DbOperatons
             }
         }
 
+        /// <summary>
+        /// The item of filter.ItemCode, or null. With WithPricingInfo, its price is in PriceTable.
+        /// </summary>
         public ItemModel GetItem(ItemsFilter filter)
         {
-            throw new NotImplementedException();
+            using (var db = new DatabaseEntities(true, 180))
+            {
+                var item = db.Items.AsNoTracking().FirstOrDefault(i => i.Reference == filter.ItemCode);
+                if (item == null)
+                {
+                    return null;
+                }
+
+                var model = new ItemModel();
+                if (filter.WithPricingInfo)
+                {
+                    model.PriceTable.Add(new ItemPriceModel { Price = item.Price });
+                }
+
+                return model;
+            }
         }
     }
 }
