@@ -302,7 +302,7 @@ namespace Server.SF_CeDiManager
                                     // With a non-numeric VAT field, the rate comes from the item
                                     // linked to this reference. If there is no such reference, it
                                     // falls back to 0.22.
-                                    vat = dbEnt.SuppliersReference.Where(w => w.Reference == itemCode).Select(s => (int?)s.Items.VAT1.VatValue).FirstOrDefault() ?? 0.22;
+                                    vat = dbEnt.SuppliersReference.Where(w => w.Reference == itemCode).Select(s => (double?)s.Items.VAT1.VatValue).FirstOrDefault() ?? 0.22;
                                 }
                             }
 

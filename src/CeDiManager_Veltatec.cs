@@ -124,7 +124,7 @@ namespace Server.SF_CeDiManager
                                 {
                                     vatValue = dbOp.SuppliersReference
                                         .Where(w => w.Reference == itemCode)
-                                        .Select(s => (int?)s.Items.VAT1.VatValue)
+                                        .Select(s => (double?)s.Items.VAT1.VatValue)
                                         .FirstOrDefault() ?? 0.22;
                                 }
 

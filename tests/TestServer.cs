@@ -55,7 +55,8 @@ namespace Tests
         {
             using (var db = new DatabaseEntities(true, 180))
             {
-                return db.Set<T>().AsNoTracking().OrderBy(r => EF.Property<long>(r, "ID")).ToArray();
+                var rows = db.Set<T>().AsNoTracking();
+                return (db.Model.FindEntityType(typeof(T)).FindProperty("ID") == null ? rows : rows.OrderBy(r => EF.Property<long>(r, "ID"))).ToArray();
             }
         }
 
