@@ -42,14 +42,197 @@ namespace DbManager.DbOperatons
             }
         }
 
+        /// <summary>
+        /// Applies each accepted staged row of the kind (for documents, each waiting one) and
+        /// marks it Processed. A row that can't be applied yet counts an error and stays.
+        /// </summary>
         public void ProcessImport(ImportType type)
         {
-            throw new NotImplementedException();
+            switch (type)
+            {
+                case ImportType.Items:
+                    process<ImportItemModel>(ImportState.ToBeProcessed, (db, row) =>
+                    {
+                        applyItem(db, row);
+                        return true;
+                    });
+                    break;
+                case ImportType.ItemBarcodes:
+                    process<ImportBarcodeModel>(ImportState.ToBeProcessed, applyBarcode);
+                    break;
+                case ImportType.ItemSuppliers:
+                    process<ImportRifattModel>(ImportState.ToBeProcessed, applyRifatt);
+                    break;
+                case ImportType.ItemPromo:
+                    process<ImportPromoModel>(ImportState.ToBeProcessed, applyPromo);
+                    break;
+                case ImportType.Documents:
+                    process<ImportDocumentModel>(ImportState.Pending, applyDocument);
+                    break;
+            }
+        }
+
+        private static void process<T>(ImportState state, Func<DatabaseEntities, T, bool> apply) where T : ImportModel
+        {
+            using (var db = new DatabaseEntities(true, 180))
+            {
+                foreach (var row in db.Set<T>().Where(r => r.ImportState == state).OrderBy(r => EF.Property<long>(r, "ID")).ToList())
+                {
+                    if (apply(db, row))
+                    {
+                        row.ImportState = ImportState.Processed;
+                    }
+                    else
+                    {
+                        row.ErrorCount++;
+                    }
+
+                    db.SaveChanges();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Creates or updates the item of the row's Reference, and gives the row's supplier a
+        /// reference to it.
+        /// </summary>
+        private static Items applyItem(DatabaseEntities db, ImportItemModel row)
+        {
+            var item = db.Items.FirstOrDefault(i => i.Reference == row.Reference);
+            if (item == null)
+            {
+                item = new Items { Reference = row.Reference };
+                db.Items.Add(item);
+            }
+
+            item.Description = row.Description;
+            item.DescriptionShort = row.DescriptionShort;
+            item.Price = row.Price;
+            item.ListCost = row.ListCost;
+            item.VAT1 = db.VAT.FirstOrDefault(v => v.VatValue == row.VatValue) ?? new VAT { VatValue = row.VatValue };
+            item.Department = row.Department;
+            item.Category = row.Category;
+            item.UM = row.UM;
+            item.Brand = row.Brand;
+            addSupplierReference(db, row.SupplierId, item, row.Reference);
+            return item;
+        }
+
+        private static void addSupplierReference(DatabaseEntities db, long supplierId, Items item, string reference)
+        {
+            if (!db.SuppliersReference.Any(r => r.SuppliersID == supplierId && r.ItemsID == item.ID && r.Reference == reference))
+            {
+                db.SuppliersReference.Add(new SuppliersReference { SuppliersID = supplierId, Items = item, Reference = reference });
+            }
+        }
+
+        private static bool applyBarcode(DatabaseEntities db, ImportBarcodeModel row)
+        {
+            var item = db.Items.FirstOrDefault(i => i.Reference == row.Reference);
+            if (item == null)
+            {
+                return false;
+            }
+
+            if (!db.ItemsBarcodes.Any(b => b.ItemsID == item.ID && b.Barcode == row.Barcode))
+            {
+                db.ItemsBarcodes.Add(new ItemsBarcodes { ItemsID = item.ID, Barcode = row.Barcode, Multiplier = row.Multiplier, BarcodeType = row.BarcodeType });
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// An item row whose item the supplier of RifattSuppCode also knows as RifattReference.
+        /// </summary>
+        private static bool applyRifatt(DatabaseEntities db, ImportRifattModel row)
+        {
+            var item = applyItem(db, new ImportItemModel
+            {
+                SupplierId = row.SupplierId,
+                Reference = row.Reference,
+                Description = row.Description,
+                Price = row.Price,
+                ListCost = row.ListCost,
+                VatValue = row.VatValue,
+                Category = row.Category,
+                UM = row.UM,
+                Brand = row.Brand
+            });
+
+            var supplier = db.Suppliers.FirstOrDefault(s => s.ImportsAlias == row.RifattSuppCode);
+            if (supplier == null)
+            {
+                supplier = new Suppliers { ImportsAlias = row.RifattSuppCode, Society = row.RifattSuppName, CreationDate = DateTime.Now, UpdateDate = DateTime.Now };
+                db.Suppliers.Add(supplier);
+                db.SaveChanges();
+            }
+
+            addSupplierReference(db, supplier.ID, item, row.RifattReference);
+            return true;
+        }
+
+        private static bool applyPromo(DatabaseEntities db, ImportPromoModel row)
+        {
+            var promo = db.Promotions.FirstOrDefault(p => p.PromoCode == row.PromoCode && p.Reference == row.Reference);
+            if (promo == null)
+            {
+                promo = new Promotions { PromoCode = row.PromoCode, Reference = row.Reference };
+                db.Promotions.Add(promo);
+            }
+
+            promo.Description = row.Description;
+            promo.PromoType = row.PromoType;
+            promo.PromoCategory = row.PromoCategory;
+            promo.FromDate = row.FromDate;
+            promo.ToDate = row.ToDate;
+            promo.PricePromo = row.PricePromo;
+            promo.Price = row.Price;
+            promo.Take = row.Take;
+            promo.Buy = row.Buy;
+            promo.TriggerItem = row.TriggerItem;
+            promo.TriggerItemDescr = row.TriggerItemDescr;
+            promo.TriggerQuantity = row.TriggerQuantity;
+            promo.OnlyFidelity = row.OnlyFidelity;
+            promo.ExtraPoint = row.ExtraPoint;
+            return true;
+        }
+
+        private static bool applyDocument(DatabaseEntities db, ImportDocumentModel row)
+        {
+            var document = db.DocumentRows.FirstOrDefault(d => d.SupplierId == row.SupplierId && d.DocumentNumber == row.DocumentNumber && d.RowNumber == row.RowNumber);
+            if (document == null)
+            {
+                document = new DocumentRows { SupplierId = row.SupplierId, DocumentNumber = row.DocumentNumber, RowNumber = row.RowNumber };
+                db.DocumentRows.Add(document);
+            }
+
+            document.DateDocument = row.DateDocument;
+            document.Reference = row.Reference;
+            document.Description = row.Description;
+            document.Quantity = row.Quantity;
+            document.Price = row.Price;
+            document.VatValue = row.VatValue;
+            return true;
         }
 
         public void DeleteOldImport()
         {
-            throw new NotImplementedException();
+            var limit = DateTime.Now.AddDays(-30);
+            using (var db = new DatabaseEntities(true, 180))
+            {
+                deleteOld<ImportItemModel>(db, limit);
+                deleteOld<ImportBarcodeModel>(db, limit);
+                deleteOld<ImportPromoModel>(db, limit);
+                deleteOld<ImportDocumentModel>(db, limit);
+                deleteOld<ImportRifattModel>(db, limit);
+                db.SaveChanges();
+            }
+        }
+
+        private static void deleteOld<T>(DatabaseEntities db, DateTime limit) where T : ImportModel
+        {
+            db.Set<T>().RemoveRange(db.Set<T>().Where(r => r.ImportState == ImportState.Processed && r.DateImport < limit));
         }
 
         public void DeletePromoFromItemCode(IEnumerable<string> itemCodes)
