@@ -51,11 +51,7 @@ namespace DbManager.DbOperatons
             switch (type)
             {
                 case ImportType.Items:
-                    process<ImportItemModel>(ImportState.ToBeProcessed, (db, row) =>
-                    {
-                        applyItem(db, row);
-                        return true;
-                    });
+                    process<ImportItemModel>(ImportState.ToBeProcessed, (db, row) => applyItem(db, row, row.VatValue) != null);
                     break;
                 case ImportType.ItemBarcodes:
                     process<ImportBarcodeModel>(ImportState.ToBeProcessed, applyBarcode);
@@ -93,27 +89,20 @@ namespace DbManager.DbOperatons
         }
 
         /// <summary>
-        /// Creates or updates the item of the row's Reference, and gives the row's supplier a
-        /// reference to it.
+        /// Creates or updates the item of the row's Reference with the fields of the same name
+        /// and the VAT row of vatValue, and gives the row's supplier a reference to it.
         /// </summary>
-        private static Items applyItem(DatabaseEntities db, ImportItemModel row)
+        private static Items applyItem(DatabaseEntities db, ImportModel row, double vatValue)
         {
             var item = db.Items.FirstOrDefault(i => i.Reference == row.Reference);
             if (item == null)
             {
-                item = new Items { Reference = row.Reference };
+                item = new Items();
                 db.Items.Add(item);
             }
 
-            item.Description = row.Description;
-            item.DescriptionShort = row.DescriptionShort;
-            item.Price = row.Price;
-            item.ListCost = row.ListCost;
-            item.VAT1 = db.VAT.FirstOrDefault(v => v.VatValue == row.VatValue) ?? new VAT { VatValue = row.VatValue };
-            item.Department = row.Department;
-            item.Category = row.Category;
-            item.UM = row.UM;
-            item.Brand = row.Brand;
+            db.Entry(item).CurrentValues.SetValues(row);
+            item.VAT1 = db.VAT.FirstOrDefault(v => v.VatValue == vatValue) ?? new VAT { VatValue = vatValue };
             addSupplierReference(db, row.SupplierId, item, row.Reference);
             return item;
         }
@@ -147,18 +136,7 @@ namespace DbManager.DbOperatons
         /// </summary>
         private static bool applyRifatt(DatabaseEntities db, ImportRifattModel row)
         {
-            var item = applyItem(db, new ImportItemModel
-            {
-                SupplierId = row.SupplierId,
-                Reference = row.Reference,
-                Description = row.Description,
-                Price = row.Price,
-                ListCost = row.ListCost,
-                VatValue = row.VatValue,
-                Category = row.Category,
-                UM = row.UM,
-                Brand = row.Brand
-            });
+            var item = applyItem(db, row, row.VatValue);
 
             var supplier = db.Suppliers.FirstOrDefault(s => s.ImportsAlias == row.RifattSuppCode);
             if (supplier == null)
@@ -177,24 +155,11 @@ namespace DbManager.DbOperatons
             var promo = db.Promotions.FirstOrDefault(p => p.PromoCode == row.PromoCode && p.Reference == row.Reference);
             if (promo == null)
             {
-                promo = new Promotions { PromoCode = row.PromoCode, Reference = row.Reference };
+                promo = new Promotions();
                 db.Promotions.Add(promo);
             }
 
-            promo.Description = row.Description;
-            promo.PromoType = row.PromoType;
-            promo.PromoCategory = row.PromoCategory;
-            promo.FromDate = row.FromDate;
-            promo.ToDate = row.ToDate;
-            promo.PricePromo = row.PricePromo;
-            promo.Price = row.Price;
-            promo.Take = row.Take;
-            promo.Buy = row.Buy;
-            promo.TriggerItem = row.TriggerItem;
-            promo.TriggerItemDescr = row.TriggerItemDescr;
-            promo.TriggerQuantity = row.TriggerQuantity;
-            promo.OnlyFidelity = row.OnlyFidelity;
-            promo.ExtraPoint = row.ExtraPoint;
+            db.Entry(promo).CurrentValues.SetValues(row);
             return true;
         }
 
@@ -203,16 +168,11 @@ namespace DbManager.DbOperatons
             var document = db.DocumentRows.FirstOrDefault(d => d.SupplierId == row.SupplierId && d.DocumentNumber == row.DocumentNumber && d.RowNumber == row.RowNumber);
             if (document == null)
             {
-                document = new DocumentRows { SupplierId = row.SupplierId, DocumentNumber = row.DocumentNumber, RowNumber = row.RowNumber };
+                document = new DocumentRows();
                 db.DocumentRows.Add(document);
             }
 
-            document.DateDocument = row.DateDocument;
-            document.Reference = row.Reference;
-            document.Description = row.Description;
-            document.Quantity = row.Quantity;
-            document.Price = row.Price;
-            document.VatValue = row.VatValue;
+            db.Entry(document).CurrentValues.SetValues(row);
             return true;
         }
 
