@@ -60,11 +60,10 @@ namespace Tests
             }
         }
 
-        protected CeDiManager Start()
+        protected void Start()
         {
             _manager = new CeDiManager();
             _manager.Start();
-            return _manager;
         }
 
         protected void Stop() => _manager.Stop();
