@@ -61,7 +61,7 @@ namespace Server.SF_CeDiManager
                             Reference = row.GetCell(0).StringCellValue.Trim(),
                             Description = row.GetCell(3).StringCellValue.Trim(),
                             UM = EnumHelper.ToEnumValue<UMs>(row.GetCell(4).StringCellValue.Trim()),
-                            VatValue = Math.Round((row.GetCell(5) as NPOI.SS.UserModel.ICell)?.StringCellValue?.Trim().ToIntOrNull() ?? 0d, 2),
+                            VatValue = Math.Round(((row.GetCell(5) as NPOI.SS.UserModel.ICell)?.StringCellValue?.Trim().ToIntOrNull() ?? 0d) / 100d, 2),
                             PxC = row.GetCell(14).NumericCellValue.ToInt(),
                             SxP = 1,
                             CxS = 1,

@@ -113,7 +113,7 @@ namespace Server.SF_CeDiManager
                             string rec_tipo = linea.Substring(0, 1);
                             string rec_ditta = linea.Substring(1, 4);
                             string codiceArt = linea.Substring(5, 13).Trim();
-                            string rec_ean_code = linea.Substring(31, 13);
+                            string rec_ean_code = linea.Substring(31, 13).Trim();
                             string rec_desc = linea.Substring(44, 50).Trim().CleanForAscii();
                             string rec_desc_breve = linea.Substring(94, 15).Trim().CleanForAscii();
                             string rec_cod_aliquota_iva = linea.Substring(109, 2);

@@ -121,7 +121,7 @@ namespace Server.SF_CeDiManager
                             PxC = line.Substring(194, 3).ToInt();
                             var pesoNeto = line.Substring(197, 3).ToInt();
                             var volumenNeto = line.Substring(200, 3).ToInt();
-                            var ProductionBarCodeNumbers = line.Substring(203, 5).ToInt();
+                            var ProductionBarCodeNumbers = line.Substring(203, 3).ToInt();
                             // This second pair of dates, not the one at 93/99, sets the promo
                             // FromDate/ToDate. "000000" means no date, and a promo is only created
                             // when both dates are present.

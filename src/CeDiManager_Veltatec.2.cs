@@ -190,7 +190,7 @@ namespace Server.SF_CeDiManager
                                     //Quantità confezioni da ordinare/v.sotto.
                                     var nSubUm = line.Substring(186, 3).ToInt();
                                     //Condizione di ordine ARTICOLO CON % di SCONTO / v.sotto.
-                                    var cscpCode = line.Substring(189, 5).ToInt();
+                                    var cscpCode = line.Substring(189, 3).ToInt();
                                     //Data validità prezzo Da [192, 6]
                                     DateTime? dateActiveNewPrice;
                                     var dStatusNew = line.Substring(192, 6).Trim();

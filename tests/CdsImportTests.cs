@@ -29,7 +29,7 @@ namespace Tests
             var items = File(Path.Combine("pv", "items.txt"),
                 Item("C100", "8003333333333", "ACME Biscotti", "C"),
                 Item("C100", "8004444444444", "ACME Biscotti", "C"),
-                Item("C200", "8005555555555", "Mele", "P"),
+                Item("C200", "80055555", "Mele", "P"),
                 "TOO SHORT");
             config.CeDiImportPromoFilePath = File("promo.txt",
                 Promo("C100", "0042", "", "000001500", cum: "20261201", prize: "000001500"),
@@ -47,8 +47,8 @@ namespace Tests
 
             Assert.Equal(new[] { ("C100", UMs.PZ, 7, 0.22, 2.5, 1.2, "ACME"), ("C200", UMs.KG, 7, 0.22, 2.5, 1.2, "Mele") },
                 Rows<ImportItemModel>().Select(i => (i.Reference, i.UM, i.Department.Value, i.VatValue, i.Price, i.ListCost, i.Brand)));
-            Assert.Equal(new[] { ("C100", "8003333333333"), ("C100", "8004444444444"), ("C200", "8005555555555") },
-                Rows<ImportBarcodeModel>().Select(b => (b.Reference, b.Barcode)));
+            Assert.Equal(new[] { ("C100", "8003333333333", BarcodeType.EAN13), ("C100", "8004444444444", BarcodeType.EAN13), ("C200", "80055555", BarcodeType.EAN8) },
+                Rows<ImportBarcodeModel>().Select(b => (b.Reference, b.Barcode, b.BarcodeType)));
             Assert.Equal(new[]
                 {
                     ("42_BUY", PromoType.Prize, PromoCategory.Application, 15.0, new DateTime(2026, 12, 15), (int?)null, (int?)null),

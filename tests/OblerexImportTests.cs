@@ -12,7 +12,7 @@ namespace Tests
         private static string Item(string code, string promoType, string section, string society) =>
             Fixed(319, (0, "A"), (1, code), (14, "ACME Pasta"), (44, "PASTA"), (64, "004"), (67, "FAMILY"), (87, "00001"), (93, "000000"), (99, "000000"), (105, "1"), (106, "P"), (107, promoType),
                 (118, "10"), (136, "0000001500"), (146, "0000001990"), (157, "A"), (160, "KG"), (162, "01500"), (177, section), (184, "0000001100"), (194, "012"), (197, "012"),
-                (200, "003"), (203, "00002"), (206, "261201"), (212, "261231"), (235, society));
+                (200, "003"), (203, "002"), (206, "261201"), (212, "261231"), (235, society));
 
         private static string Row(string item, string quantity, string vat) =>
             Fixed(38, (0, "C"), (1, item), (14, quantity), (20, "00002000"), (28, vat));
@@ -32,7 +32,7 @@ namespace Tests
                 Fixed(14, (0, "E"), (1, "O100")) + "8001234567890 0000012345678",
                 Fixed(32, (0, "F"), (14, "S0001")),
                 Fixed(32, (0, "F"), (14, "S0002")),
-                Item("O200", "", "TP", "Nuova Soc"),
+                Item("O200", "", "32", "Nuova Soc"),
                 Fixed(32, (0, "F"), (14, "S0003")),
                 "AO999 short");
             var docs = File(Path.Combine("docs", "CEDI2_x.bol"),
@@ -50,8 +50,8 @@ namespace Tests
             Assert.Equal(new[] { ("O100", 1.99, 0.10, 6, 2, 1.5, ItemsState.NotAvailable, ImportType.LogisticOblerexItem), ("O200", 1.99, 0.10, 6, 2, 1.5, ItemsState.NotAvailable, ImportType.LogisticOblerexItem) },
                 Rows<ImportItemModel>().Select(i => (i.Reference, i.Price, i.VatValue, i.SxP, i.CxS, i.Weight, i.ItemState.Value, i.ImportType)));
             Assert.Equal(new[] { ("8001234567890", BarcodeType.EAN13), ("12345678", BarcodeType.EAN8) }, Rows<ImportBarcodeModel>().Select(b => (b.Barcode, b.BarcodeType)));
-            Assert.Equal(new[] { ("O100", PromoCategory.Price, 1.5, "off.items_P"), ("O200", PromoCategory.Price, 1.5, "off.items_P") },
-                Rows<ImportPromoModel>().Select(p => (p.Reference, p.PromoCategory, p.PricePromo, p.PromoCode)));
+            Assert.Equal(new[] { ("O100", PromoCategory.Price, 1.5, "off.items_P", 0), ("O200", PromoCategory.Normal, 0.0, "off.items_P", 2) },
+                Rows<ImportPromoModel>().Select(p => (p.Reference, p.PromoCategory, p.PricePromo, p.PromoCode, p.Buy)));
             Assert.Equal(new[] { (3L, "O100", -4.0, 0.22, "CEDI2"), (3L, "O200", -2.5, 0.04, "CEDI2") },
                 Rows<ImportDocumentModel>().Select(d => (d.SupplierId, d.Reference, d.Quantity, d.VatValue, d.CediCode)));
         }

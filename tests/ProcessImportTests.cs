@@ -59,7 +59,8 @@ namespace Tests
                 new object[] { "R100", "8001234567890", "SUPREF1", "ACME Olio", "PZ", "0", "", "", "", 12345.0, "Supplier Srl", "", "CAT", "", 6.0, "", "", 3.5, 5.0 },
                 new object[] { "R200", "8001234567891", "SUPREF2", "ACME Sale", "KG", "0", "", "", "", 12345.0, "Supplier Srl", "", "CAT", "", 1.0, "", "", 0.5, 0.9 });
             config.CeDiImportDocumentsFilePath = File("docs.txt",
-                Fixed(138, (8, "000123"), (26, "261201"), (50, "R100"), (73, "Olio"), (110, "0006"), (114, "00000250"), (124, "00150"), (136, "22")));
+                Fixed(138, (8, "000123"), (26, "261201"), (50, "R100"), (73, "Olio"), (110, "0006"), (114, "00000250"), (124, "00150"), (136, "22")),
+                Fixed(138, (8, "000123"), (26, "261201"), (50, "R200"), (73, "Sale"), (110, "0006"), (114, "00000100"), (124, "00090"), (136, "22")));
             Store(config);
 
             Start();
@@ -76,8 +77,8 @@ namespace Tests
                     db.SuppliersReference.OrderBy(r => r.Items.Reference).ThenBy(r => r.Reference).Select(r => ValueTuple.Create(r.SuppliersID, r.Reference, r.Items.Reference)).ToArray());
             }
 
-            var document = Rows<DocumentRows>().Single();
-            Assert.Equal((7L, "123", "R100", 2.5, 1.5), (document.SupplierId, document.DocumentNumber, document.Reference, document.Quantity, document.Price));
+            Assert.Equal(new[] { (7L, "123", "R100", 2.5, 1.5), (7L, "123", "R200", 1.0, 0.9) },
+                Rows<DocumentRows>().Select(d => (d.SupplierId, d.DocumentNumber, d.Reference, d.Quantity, d.Price)));
         }
 
         [Fact]

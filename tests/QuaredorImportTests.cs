@@ -26,8 +26,8 @@ namespace Tests
                 Fixed(138, (8, "000123"), (26, "261201"), (50, "Q200"), (73, "Olio"), (110, "0012"), (114, "00000100"), (124, "00899"), (136, "04")),
                 "ZZZ");
             config.CeDiImportRifattFilePath = Xls("rifatt.xls", header,
-                new object[] { "R100", "8001234567890", "SUPREF1", "ACME Olio", "PZ", "0", "", "", "", 12345.0, "Supplier Srl", "", "CAT", "", 6.0, "", "", 3.5, 5.0 },
-                new object[] { "R200", "1234567", "SUPREF2", "*X Sale", "KG", "0", "", "", "", 12345.0, "Supplier Srl", "", "CAT", "", 1.0, "", "", 0.5, 0.9 },
+                new object[] { "R100", "8001234567890", "SUPREF1", "ACME Olio", "PZ", "22", "", "", "", 12345.0, "Supplier Srl", "", "CAT", "", 6.0, "", "", 3.5, 5.0 },
+                new object[] { "R200", "1234567", "SUPREF2", "*X Sale", "KG", "99", "", "", "", 12345.0, "Supplier Srl", "", "CAT", "", 1.0, "", "", 0.5, 0.9 },
                 new object[] { 1.0 });
             config.CeDiImportBarcodeFilePath = File("ean.txt", Fixed(29, (7, "8002222222222"), (21, "Q100")), Fixed(29, (7, "12345678"), (21, "Q200")), "SHORT");
             config.CeDiImportPromoFilePath = File("promo.txt",
@@ -54,8 +54,8 @@ namespace Tests
 
             Assert.Equal(new[] { ("Q100", "123", new DateTime(2026, 12, 1), 2.5, 1.5, 0.22), ("Q200", "123", new DateTime(2026, 12, 1), 1.0, 8.99, 0.04) },
                 Rows<ImportDocumentModel>().Select(d => (d.Reference, d.DocumentNumber, d.DateDocument, d.Quantity, d.Price, d.VatValue)));
-            Assert.Equal(new[] { ("R100", "SUPREF1", "12345", "Supplier Srl", "ACME", 5.0), ("R200", "SUPREF2", "12345", "Supplier Srl", "", 0.9) },
-                Rows<ImportRifattModel>().Select(r => (r.Reference, r.RifattReference, r.RifattSuppCode, r.RifattSuppName, r.Brand, r.Price)));
+            Assert.Equal(new[] { ("R100", "SUPREF1", "12345", "Supplier Srl", "ACME", 5.0, 0.22), ("R200", "SUPREF2", "12345", "Supplier Srl", "", 0.9, 0.0) },
+                Rows<ImportRifattModel>().Select(r => (r.Reference, r.RifattReference, r.RifattSuppCode, r.RifattSuppName, r.Brand, r.Price, r.VatValue)));
             Assert.Equal(new[] { ("I100", BarcodeType.EAN13), ("I200", BarcodeType.EAN8), ("R100", BarcodeType.EAN13), ("R200", BarcodeType.Undefined), ("Q100", BarcodeType.EAN13), ("Q200", BarcodeType.EAN8) },
                 Rows<ImportBarcodeModel>().Select(b => (b.Reference, b.BarcodeType)));
             Assert.Equal(new[] { ("Q100", PromoType.Price, "Price_011226_311226", 1.2), ("Q100", PromoType.Maturity, "Maturity_010127_150127", 1.0), ("Q200", PromoType.Price, "Price_011226_311226", 7.0), ("Q200", PromoType.Maturity, "Maturity_010127_150127", 6.0) },

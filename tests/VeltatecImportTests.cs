@@ -13,7 +13,7 @@ namespace Tests
     {
         private static string Item(string code, string description, string promo, string price, string listPrice) =>
             Fixed(204, (0, "A"), (1, code), (14, description), (64, "003"), (67, "CAT1"), (73, "00001"), (79, "000000"), (85, "000000"), (91, "1"), (92, "T"), (104, "10"),
-                (122, listPrice), (132, price), (143, "A"), (146, "KG"), (148, "01500"), (163, promo), (170, "0000001200"), (180, "012"), (183, "024"), (186, "003"), (192, "261201"), (198, "261231"));
+                (122, listPrice), (132, price), (143, "A"), (146, "KG"), (148, "01500"), (163, promo), (170, "0000001200"), (180, "012"), (183, "024"), (186, "003"), (189, "005"), (192, "261201"), (198, "261231"));
 
         [Fact]
         public void VeltatecItemsBasketsAndDocumentsAreStagedAndSuppliersMappedToEverySlave()
@@ -31,6 +31,7 @@ namespace Tests
                 Item("V100", "Caffé Arabica", "TP", "0000001990", "0000001500"),
                 Fixed(15, (0, "E"), (1, "V100")) + "8001234567890 0000012345678",
                 Item("V200", "Zucchero", "SQ", "0000002000", "0000005000"),
+                Item("V300", "Sale", "RP", "0000000500", "0000000400"),
                 Fixed(32, (0, "F"), (14, "F001")) + "Nuovo Srl",
                 Fixed(32, (0, "F"), (14, "F002")) + "Fornitore Srl",
                 "AV999 short"
@@ -53,13 +54,13 @@ namespace Tests
             Assert.False(System.IO.File.Exists(basket + ".error"));
             var items = Rows<ImportItemModel>();
             var coffee = items[0];
-            Assert.Equal(("Caff Arabica", 0.10, 1.99, 1.2, 6, 4, UMs.KG, 1.5, ItemsState.Hide, "30mm", "Zucchero, latte"),
+            Assert.Equal(("Caffe Arabica", 0.10, 1.99, 1.2, 6, 4, UMs.KG, 1.5, ItemsState.Hide, "30mm", "Zucchero, latte"),
                 (coffee.Description, coffee.VatValue, coffee.Price, coffee.ListCost, coffee.SxP, coffee.CxS, coffee.UM, coffee.Weight, coffee.ItemState.Value, coffee.CaliberItem, coffee.Ingredients2));
             Assert.Equal(new[] { ("BASKET1", "0170403,1560915,02"), ("BASKET2", "1234567") },
                 items.Where(i => i.ImportType == ImportType.CEDIIG).Select(i => (i.Reference, i.Ingredients1)));
             Assert.Equal(new[] { ("8001234567890", BarcodeType.EAN13), ("12345678", BarcodeType.EAN8) }, Rows<ImportBarcodeModel>().Select(b => (b.Barcode, b.BarcodeType)));
-            Assert.Equal(new[] { ("V100", "items_T", 1.5, (int?)null), ("V200", "items_T", 1.0, (int?)2) },
-                Rows<ImportPromoModel>().Select(p => (p.Reference, p.PromoCode, p.PricePromo, p.TriggerQuantity)));
+            Assert.Equal(new[] { ("V100", "items_T", 1.5, (int?)null, (int?)null), ("V200", "items_T", 1.0, (int?)2, (int?)null), ("V300", "items_T", 0.0, (int?)null, (int?)5) },
+                Rows<ImportPromoModel>().Select(p => (p.Reference, p.PromoCode, p.PricePromo, p.TriggerQuantity, p.ExtraPoint)));
 
             var suppliers = Rows<Suppliers>();
             Assert.Equal(new[] { ("Fornitore Srl", "F002"), ("Nuovo Srl", "F001") }, suppliers.Select(s => (s.Society, s.ImportsAlias)));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text;
 
 namespace Common.Helper.Extention
 {
@@ -37,12 +38,13 @@ namespace Common.Helper.Extention
         public static string RemoveCharLeft(this string value, char c) => value.TrimStart(c);
 
         /// <summary>
-        /// Drops what is not printable ASCII.
+        /// Turns an accented letter into its plain letter and drops what is not printable ASCII.
         /// </summary>
-        public static string CleanForAscii(this string value) => new string(value.Where(c => c >= ' ' && c <= '~').ToArray());
+        public static string CleanForAscii(this string value) => new string(value.Normalize(NormalizationForm.FormD).Where(c => c >= ' ' && c <= '~').ToArray());
 
         /// <summary>
-        /// Drops what is not printable ASCII and keeps at most maxLength characters.
+        /// Turns accented letters into plain ones, drops what is not printable ASCII and keeps at
+        /// most maxLength characters.
         /// </summary>
         public static string CleanForAscii(this string value, int maxLength) => value.CleanForAscii().Left(maxLength);
 

@@ -165,7 +165,7 @@ namespace DbManager.DbOperatons
 
         private static bool applyDocument(DatabaseEntities db, ImportDocumentModel row)
         {
-            var document = db.DocumentRows.FirstOrDefault(d => d.SupplierId == row.SupplierId && d.DocumentNumber == row.DocumentNumber && d.RowNumber == row.RowNumber);
+            var document = db.DocumentRows.FirstOrDefault(d => d.SupplierId == row.SupplierId && d.DocumentNumber == row.DocumentNumber && d.RowNumber == row.RowNumber && d.Reference == row.Reference);
             if (document == null)
             {
                 document = new DocumentRows();
