@@ -8,6 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 
 namespace DbManager.DbOperatons
 {
@@ -94,14 +95,7 @@ namespace DbManager.DbOperatons
         /// </summary>
         private static Items applyItem(DatabaseEntities db, ImportModel row, double vatValue)
         {
-            var item = db.Items.FirstOrDefault(i => i.Reference == row.Reference);
-            if (item == null)
-            {
-                item = new Items();
-                db.Items.Add(item);
-            }
-
-            db.Entry(item).CurrentValues.SetValues(row);
+            var item = merge<Items>(db, i => i.Reference == row.Reference, row);
             item.VAT1 = db.VAT.FirstOrDefault(v => v.VatValue == vatValue) ?? new VAT { VatValue = vatValue };
             addSupplierReference(db, row.SupplierId, item, row.Reference);
             return item;
@@ -152,28 +146,30 @@ namespace DbManager.DbOperatons
 
         private static bool applyPromo(DatabaseEntities db, ImportPromoModel row)
         {
-            var promo = db.Promotions.FirstOrDefault(p => p.PromoCode == row.PromoCode && p.Reference == row.Reference);
-            if (promo == null)
-            {
-                promo = new Promotions();
-                db.Promotions.Add(promo);
-            }
-
-            db.Entry(promo).CurrentValues.SetValues(row);
+            merge<Promotions>(db, p => p.PromoCode == row.PromoCode && p.Reference == row.Reference, row);
             return true;
         }
 
         private static bool applyDocument(DatabaseEntities db, ImportDocumentModel row)
         {
-            var document = db.DocumentRows.FirstOrDefault(d => d.SupplierId == row.SupplierId && d.DocumentNumber == row.DocumentNumber && d.RowNumber == row.RowNumber && d.Reference == row.Reference);
-            if (document == null)
+            merge<DocumentRows>(db, d => d.SupplierId == row.SupplierId && d.DocumentNumber == row.DocumentNumber && d.RowNumber == row.RowNumber && d.Reference == row.Reference, row);
+            return true;
+        }
+
+        /// <summary>
+        /// The entity that matches, or a new one, with the staged row's fields of the same name.
+        /// </summary>
+        private static T merge<T>(DatabaseEntities db, Expression<Func<T, bool>> match, ImportModel row) where T : class, new()
+        {
+            var entity = db.Set<T>().FirstOrDefault(match);
+            if (entity == null)
             {
-                document = new DocumentRows();
-                db.DocumentRows.Add(document);
+                entity = new T();
+                db.Set<T>().Add(entity);
             }
 
-            db.Entry(document).CurrentValues.SetValues(row);
-            return true;
+            db.Entry(entity).CurrentValues.SetValues(row);
+            return entity;
         }
 
         public void DeleteOldImport()
