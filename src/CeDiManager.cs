@@ -175,13 +175,14 @@ namespace Server.SF_CeDiManager
                     foreach (var offerLine in offLines)
                     {
                         var vars = offerLine.Split(new[] { "!" }, StringSplitOptions.None).ToArray();
-                        if (vars.Any())
+                        // A line with fewer than three fields, such as a blank one, is skipped.
+                        if (vars.Length > 2)
                         {
                             if (vars?[2] == "1")
                             {
                                 // Only offers whose field 2 is "1" are kept, keyed by trimmed
-                                // field 1. A repeated key, or a line with fewer than three fields,
-                                // throws and aborts the whole file before any item line is read.
+                                // field 1. A repeated key throws and aborts the whole file before
+                                // any item line is read.
                                 itemOffers.Add(vars?[1].Trim(), vars);
                             }
                         }
@@ -261,7 +262,7 @@ namespace Server.SF_CeDiManager
                                 vatValue = 0;
                             }
 
-                            // Department comes from field 57, and an empty or non-numeric value
+                            // Department comes from field 8, and an empty or non-numeric value
                             // gives 0. Rows wait as Pending unless CeDiAutoImport is on.
                             importItems.Add(new ImportItemModel()
                             {
@@ -275,7 +276,7 @@ namespace Server.SF_CeDiManager
                                 Price = Math.Round(pricetx.Trim().ToInt() / 100.0, 2),
                                 Description = descLongTextTx,
                                 VatValue = vatValue,
-                                Department = idxCode.ToIntOrNull().GetValueOrDefault(),
+                                Department = dep.ToIntOrNull().GetValueOrDefault(),
                                 ListCost = 0,
                                 PxC = 1,
                                 CxS = 1,
@@ -591,10 +592,9 @@ namespace Server.SF_CeDiManager
                 foreach (var departmet in content)
                 {
                     var vars = departmet.Split(delimiter_Vars, StringSplitOptions.None).ToArray();
-                    if (vars.Any())
+                    // A line without a '!', such as a blank one, has no field 1 and is skipped.
+                    if (vars.Length > 1)
                     {
-                        // A line without a '!' has no field 1 and throws here, which aborts the
-                        // whole file.
                         if (int.TryParse(vars[1].Trim(), out int val))
                         {
                             // A repeated code, or two text codes hashing to the same id, makes Add

@@ -23,6 +23,7 @@ namespace Server.SF_CeDiManager
                 List<string> lines = File.ReadAllLines(fileName).ToList();
                 List<string> errors = new List<string>();
                 List<string> items = new List<string>();
+                List<string> promoItems = new List<string>();
 
 
                 long maxProgres = lines.Count;
@@ -238,10 +239,8 @@ namespace Server.SF_CeDiManager
 
                             var fidelity = values[n++];
                             // Every promotion from this file shares the import start time in its
-                            // code, and the trailing space is part of the code. "hh" is the
-                            // 12-hour clock, so a morning and an afternoon run can produce the
-                            // same code.
-                            var referencepromo = idPromo + "_" + dtImportLog.ToString("ddMMyy_hhmmss") + " ";
+                            // code, and the trailing space is part of the code.
+                            var referencepromo = idPromo + "_" + dtImportLog.ToString("ddMMyy_HHmmss") + " ";
 
 
                             // Both dates must parse as ddMMyy under the current culture. Otherwise
@@ -343,14 +342,10 @@ namespace Server.SF_CeDiManager
                             }
                         }
 
-                        // A line is either an item or a promotion, so for item lines the Except
-                        // only removes duplicate references. Every staged item reference is
-                        // collected.
-                        items.AddRange(
-                            importItemModels.Select(s => s.Reference)
-                            .Except(importPromoModels.Select(s => s.Reference))
-                            .ToArray()
-                            );
+                        // A line is either an item or a promotion, so the references are
+                        // collected over the whole file and compared after the loop.
+                        items.AddRange(importItemModels.Select(s => s.Reference));
+                        promoItems.AddRange(importPromoModels.Select(s => s.Reference));
                     }
                     catch (Exception ex)
                     {
@@ -386,8 +381,8 @@ namespace Server.SF_CeDiManager
                 }
 
                 // Runs after the loop, once the full set of item references from the file is
-                // known.
-                _dbItems.DeletePromoFromItemCode(items.Distinct());
+                // known. Items with a promotion line in this file keep their promotions.
+                _dbItems.DeletePromoFromItemCode(items.Distinct().Except(promoItems));
 
                 FileInfo fi = new FileInfo(fileName);
                 var errorFile = fileName + ".error";

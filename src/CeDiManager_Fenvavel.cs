@@ -29,6 +29,8 @@ namespace Server.SF_CeDiManager
                 var importModels = new List<ImportPromoModel>();
                 foreach (var line in fileLines)
                 {
+                    // A rejected line keeps none of its records.
+                    var lineStart = importModels.Count;
                     try
                     {
                         if (line.IsNullOrEmpties()) continue;
@@ -62,8 +64,8 @@ namespace Server.SF_CeDiManager
                             // catch turns that into an error entry. The start date above behaves
                             // the same way.
                             var dateEnd = DateTime.ParseExact(g, "yyyyMMdd", null);
-                            // The digits are divided by 100, so 12500 gives 125.0.
-                            var percScont = h.ToInt() / 100.0;
+                            // Three implied decimals, so 12500 gives 12.5.
+                            var percScont = h.ToInt() / 1000.0;
                             var tipricarico = i.ToInt();
                             var risytretta = l.ToInt();
                             // These two use the OrNull helper, so a bad CUM date does not reject
@@ -72,8 +74,9 @@ namespace Server.SF_CeDiManager
                             var cimffer = q.ToDateTimeExactOrNull("yyyyMMdd");
                             var premio = s.ToIntOrNull();
                             // A missing premium counts as 0, which fails the greater-than-zero
-                            // check for the Prize record. For example, 1500 gives 15.0.
-                            var percPremio = ((premio ?? 0) / 100.0);
+                            // check for the Prize record. Four implied decimals, so 150000
+                            // gives 15.0.
+                            var percPremio = ((premio ?? 0) / 10000.0);
                             var extrapoints = t.ToIntOrNull();
                             var description = u;
                             var description2 = v;
@@ -196,6 +199,7 @@ namespace Server.SF_CeDiManager
                     }
                     catch (Exception ex)
                     {
+                        importModels.RemoveRange(lineStart, importModels.Count - lineStart);
                         Logger.Error(ex);
                         error.Add(DateTime.Now.ToString("G") + " - " + line + " - " + ex.Message + " ");
                     }

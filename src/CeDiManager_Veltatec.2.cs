@@ -37,12 +37,12 @@ namespace Server.SF_CeDiManager
                 {
                     importExt = true;
 
-                    foreach (var line in File.ReadAllLines(fileExt).ToList())
+                    foreach (var line in File.ReadAllLines(fileExt, System.Text.Encoding.GetEncoding("Windows-1252")).ToList())
                     {
-                        // A companion line shorter than 15 characters throws here. This loop is
-                        // outside the per-line try, so the whole import goes to the outer catch
-                        // before anything is staged, and neither file is moved. The item code
-                        // spans 14 characters here, against 13 in the main file, and is trimmed.
+                        // A companion line shorter than 15 characters, such as a blank one, holds
+                        // no value and is skipped. The item code spans 14 characters here, against
+                        // 13 in the main file, and is trimmed.
+                        if (line.Length < 15) continue;
                         string itemCode = line.Substring(1, 14).Trim();
                         string value = line.Substring(15).Trim();
 

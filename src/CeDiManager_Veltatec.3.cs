@@ -222,6 +222,9 @@ namespace Server.SF_CeDiManager
                             // supplier alias, 13-18 second date, 19-24 document number, 25 a
                             // one-character code. A bad date throws and the whole line becomes an
                             // error.
+                            // The previous header's supplier is dropped first, so the detail
+                            // lines of a rejected header are skipped.
+                            idFornitore = null;
                             dataDoc = DateTime.ParseExact(linea.Substring(1, 6).Trim(), "yyMMdd", null);
 
                             var ctDoc = linea.Substring(7, 2).Trim();

@@ -64,6 +64,9 @@ namespace Server.SF_CeDiManager
                         recordType = rc.Substring(0, 1).Trim();
                         if (recordType.ToUpper() == ("T"))
                         {
+                            // The previous header's supplier is dropped first, so the C rows of a
+                            // rejected header are skipped.
+                            supplierId = null;
                             dateDocument = DateTime.ParseExact(rc.Substring(1, 6).Trim(), "yyMMdd", null);
                             docType = rc.Substring(7, 2).Trim();
                             codAff = rc.Substring(9, 4).Trim();
@@ -79,7 +82,7 @@ namespace Server.SF_CeDiManager
 
                             using (var dbOp = new DatabaseEntities(true, 180))
                             {
-                                supplierId = dbOp.Suppliers.Where(w => w.ImportsAlias == codAff).Select(s => s.ID)
+                                supplierId = dbOp.Suppliers.Where(w => w.ImportsAlias == codAff).Select(s => (long?)s.ID)
                                     .FirstOrDefault();
                             }
 
@@ -90,7 +93,8 @@ namespace Server.SF_CeDiManager
                         else if (recordType.ToUpper() == ("C") && supplierId != null)
                         {
                             // C rows are taken only after a T header has set supplierId. Rows
-                            // before any header are skipped without an error.
+                            // before any header, or after one whose supplier is unknown, are
+                            // skipped without an error.
                             string itemCode = rc.Substring(1, 6).Trim();
                             rc.Substring(7, 7).Trim();
                             var qtyS = rc.Substring(14, 6).Trim().Replace(",", ".");

@@ -32,10 +32,10 @@ namespace Tests
                 Item("C200", "80055555", "Mele", "P"),
                 "TOO SHORT");
             config.CeDiImportPromoFilePath = File("promo.txt",
-                Promo("C100", "0042", "", "000001500", cum: "20261201", prize: "000001500"),
-                Promo("C100", "0043", "01", "000000500", restricted: "02"),
+                Promo("C100", "0042", "", "000015000", cum: "20261201", prize: "000150000"),
+                Promo("C100", "0043", "01", "000005000", restricted: "02"),
                 Promo("C200", "0044", "12", "", points: "00000050"),
-                Promo("NOITEM", "0045", "01", "000000500", restricted: "02"),
+                Promo("NOITEM", "0045", "01", "000005000", restricted: "02", cum: "20261201", prize: "000150000"),
                 "TOO SHORT");
             config.CeDiImportDocumentsFilePath = File("docs.txt", Doc("001", "C100", "000012000"), Doc("002", "C200", "000001500"), Doc("003", "C100", "1").Substring(1));
             Store(config);

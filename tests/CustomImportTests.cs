@@ -13,7 +13,7 @@ namespace Tests
         [Fact]
         public void ConfigMessageTurnsOnTheCustomImportThatStagesRecordsAndArchivesTheFile()
         {
-            Store(new Promotions { Reference = "A100", PromoCode = "OLD" }, new Promotions { Reference = "Z9", PromoCode = "KEEP" });
+            Store(new Promotions { Reference = "A100", PromoCode = "OLD" }, new Promotions { Reference = "A400", PromoCode = "OLD" }, new Promotions { Reference = "Z9", PromoCode = "KEEP" });
             var path = File("var.txt",
                 "I|A100|Pasta Rigata 500g|PASTA 500|22|PZ|3|0|6|0|0|G1|C1|2|1250|x|0.5|10|20|5|0|0|0|1|8001234567890$1~12345678$6",
                 "I|A200|Olio Extra|OLIO|4|LT|5|0|12|0|0|G2|C2|1|899|x|0.75|30|8|8|0|0|0|0|8009876543210$1",
@@ -38,7 +38,7 @@ namespace Tests
             var promos = Rows<ImportPromoModel>();
             Assert.Equal(("A100", 9.99, 12.5, true, 2), (promos[0].Reference, promos[0].PricePromo, promos[0].Price.Value, promos[0].OnlyFidelity, promos[0].TriggerQuantity.Value));
             Assert.Equal(("A200", 3, 2), (promos[1].Reference, promos[1].Take, promos[1].Buy));
-            Assert.Equal(new[] { "Z9" }, Rows<Promotions>().Select(p => p.Reference));
+            Assert.Equal(new[] { "A100", "Z9" }, Rows<Promotions>().Select(p => p.Reference));
 
             var done = Rows<EventModel>().Single(e => e.HeaderKey == "VarItemsImportedHeader");
             Assert.Equal(new[] { "var.txt", "2" }, done.HeaderParams);

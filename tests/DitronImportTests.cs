@@ -30,11 +30,11 @@ namespace Tests
             Store(new Departments { DepartmentId = 5, Department = "Old", EnabledTicket = false, EnabledTicketDiscount = false });
             var config = Config(CeDiType.CustomDitron, autoImport: false);
             config.CeDiImportItemsFilePath = Dir;
-            var departments = File("reparti.txt", "R!5!Nuovo nome", "R!10!Frutta", "R!ABC!Testo", "R!7");
+            var departments = File("reparti.txt", "R!5!Nuovo nome", "", "R!10!Frutta", "R!ABC!Testo", "R!7");
             var offers = File("OFFERTE_01.TXT",
-                Fields(36, (1, "OFF1"), (2, "1"), (3, "Promo pasta"), (6, "01"), (7, "12"), (8, "26"), (11, "31"), (12, "12"), (13, "26"), (23, "1"), (28, "25"), (30, "1"), (31, "150")));
+                Fields(36, (1, "10"), (2, "1"), (3, "Promo pasta"), (6, "01"), (7, "12"), (8, "26"), (11, "31"), (12, "12"), (13, "26"), (23, "1"), (28, "25"), (30, "1"), (31, "150")), "");
             var items = File("Articoli_01.txt",
-                Fields(73, (0, "I"), (1, "8001234567890"), (3, "PASTA"), (4, "250"), (5, "22"), (8, "OFF1"), (56, "KG"), (57, "12"), (59, "Pasta lunga")),
+                Fields(73, (0, "I"), (1, "8001234567890"), (3, "PASTA"), (4, "250"), (5, "22"), (8, "10"), (56, "KG"), (57, "12"), (59, "Pasta lunga")),
                 Fields(73, (0, "I"), (1, "12345678"), (3, "*OLIO"), (4, "899"), (5, "99"), (58, "REF2"), (59, "Olio")),
                 "I!short!line");
             Store(config);
@@ -47,7 +47,7 @@ namespace Tests
             var stored = Rows<Departments>().OrderBy(d => d.Department).Select(d => (d.Department, d.EnabledTicket, d.EnabledTicketDiscount, d.DepartmentId)).ToArray();
             Assert.Equal(new[] { ("Frutta", true, true, 10), ("Nuovo nome", false, false, 5) }, stored.Take(2));
             Assert.Equal(("Testo", true), (stored[2].Department, stored[2].EnabledTicket));
-            Assert.Equal(new[] { ("8001234567890", "Pasta lunga", 2.5, 0.22, 12, UMs.KG), ("REF2", "*Olio", 8.99, 0.0, 0, UMs.PZ) },
+            Assert.Equal(new[] { ("8001234567890", "Pasta lunga", 2.5, 0.22, 10, UMs.KG), ("REF2", "*Olio", 8.99, 0.0, 0, UMs.PZ) },
                 Rows<ImportItemModel>().Select(i => (i.Reference, i.Description, i.Price, i.VatValue, i.Department.Value, i.UM)));
             Assert.Equal(new[] { ("8001234567890", BarcodeType.EAN13), ("REF2", BarcodeType.EAN8) }, Rows<ImportBarcodeModel>().Select(b => (b.Reference, b.BarcodeType)));
             var promo = Rows<ImportPromoModel>().Single();

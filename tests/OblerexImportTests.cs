@@ -39,12 +39,16 @@ namespace Tests
                 Fixed(26, (0, "T"), (1, "261201"), (7, "03"), (9, "D001"), (13, "261201"), (19, "000888")),
                 Row("O100", "000004", "22"),
                 Row("O200", "02,500", "XX"),
-                "C short");
+                "C short",
+                Fixed(26, (0, "T"), (1, "261202"), (7, "01"), (9, "D001"), (13, "26XX02"), (19, "000889")),
+                Row("O100", "000005", "22"),
+                Fixed(26, (0, "T"), (1, "261203"), (7, "01"), (9, "X999"), (13, "261203"), (19, "000890")),
+                Row("O100", "000006", "22"));
             Store(config);
 
             Start();
             Imported(items, "PV_OLD", "DocImportedHeader", 1);
-            Imported(docs, "BH_OLD", "DocImportedHeader", 1);
+            Imported(docs, "BH_OLD", "DocImportedHeader", 2);
 
             Assert.Equal(new[] { ("Alias Soc", "S0001"), ("Oblerex Soc", "S0002"), ("Doc Soc", "D001"), ("Nuova Soc", "S0003") }, Rows<Suppliers>().Select(s => (s.Society, s.ImportsAlias)));
             Assert.Equal(new[] { ("O100", 1.99, 0.10, 6, 2, 1.5, ItemsState.NotAvailable, ImportType.LogisticOblerexItem), ("O200", 1.99, 0.10, 6, 2, 1.5, ItemsState.NotAvailable, ImportType.LogisticOblerexItem) },

@@ -36,19 +36,21 @@ namespace Tests
                 Fixed(32, (0, "F"), (14, "F002")) + "Fornitore Srl",
                 "AV999 short"
             }, Encoding.GetEncoding("Windows-1252"));
-            File(Path.Combine("in", "items.ing"), Fixed(15, (1, "V100")) + "CALIBRO: 30mm", Fixed(15, (1, "V100")) + "Zucchero, latte");
+            File(Path.Combine("in", "items.ing"), Fixed(15, (1, "V100")) + "CALIBRO: 30mm", Fixed(15, (1, "V100")) + "Zucchero, latte", "");
             var basket = File(Path.Combine("in", "basket.var"), "PBASKET1", "F 0170403156091502", "PBASKET2", "F 1234567", "F 7654321");
             config.CeDiImportDocumentsFilePath = File("CEDI1_doc.bol",
                 Fixed(26, (0, "T"), (1, "261201"), (7, "01"), (9, "F001"), (13, "261201"), (19, "000777"), (25, "A")),
                 Fixed(38, (0, "C"), (1, "V100"), (14, "12,500"), (20, "00012500"), (28, "22")),
                 Fixed(38, (0, "C"), (1, "V200"), (14, "000006"), (20, "00002000"), (28, "XX")),
-                "C short");
+                "C short",
+                Fixed(26, (0, "T"), (1, "261202"), (7, "01"), (9, "F001"), (13, "26XX02"), (19, "000778"), (25, "A")),
+                Fixed(38, (0, "C"), (1, "V100"), (14, "000001"), (20, "00012500"), (28, "22")));
             Store(config);
 
             Start();
             Imported(cas, "PV_OLD", "DocImportedHeader", 1);
             Archived(basket, "PV_OLD");
-            Imported(config.CeDiImportDocumentsFilePath, "BH_OLD", "DocImportedHeader", 1);
+            Imported(config.CeDiImportDocumentsFilePath, "BH_OLD", "DocImportedHeader", 2);
 
             Assert.Single(Directory.GetFiles(Path.Combine(config.CeDiImportItemsFilePath, "PV_OLD"), "items.ing_ing_*.old"));
             Assert.False(System.IO.File.Exists(basket + ".error"));
