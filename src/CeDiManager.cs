@@ -137,7 +137,6 @@ namespace Server.SF_CeDiManager
                 // files.
                 if (File.Exists(_serverConfig.CeDiImportItemsFilePath))
                 {
-                    var file = new FileInfo(_serverConfig.CeDiImportItemsFilePath);
                     importDitronItems(_serverConfig.CeDiImportItemsFilePath);
                 }
                 else if (Directory.Exists(_serverConfig.CeDiImportItemsFilePath))
@@ -159,7 +158,6 @@ namespace Server.SF_CeDiManager
             try
             {
                 var delimiter_Vars = new string[] { "!" };
-                var content = File.ReadAllLines(fileName).ToList();
                 var itemOffers = new Dictionary<string, string[]>();
                 var lines = File.ReadAllLines(fileName).ToList();
                 var fileVar = new FileInfo(fileName);
@@ -174,16 +172,16 @@ namespace Server.SF_CeDiManager
                     var offLines = File.ReadAllLines(fileNameOffers).ToList();
                     foreach (var offerLine in offLines)
                     {
-                        var vars = offerLine.Split(new[] { "!" }, StringSplitOptions.None).ToArray();
+                        var vars = offerLine.Split(delimiter_Vars, StringSplitOptions.None);
                         // A line with fewer than three fields, such as a blank one, is skipped.
                         if (vars.Length > 2)
                         {
-                            if (vars?[2] == "1")
+                            if (vars[2] == "1")
                             {
                                 // Only offers whose field 2 is "1" are kept, keyed by trimmed
                                 // field 1. A repeated key throws and aborts the whole file before
                                 // any item line is read.
-                                itemOffers.Add(vars?[1].Trim(), vars);
+                                itemOffers.Add(vars[1].Trim(), vars);
                             }
                         }
                     }
@@ -196,7 +194,6 @@ namespace Server.SF_CeDiManager
                 var errors = new List<string>();
                 var closedItemRefs = new List<string>();
                 var lenght = lines.Count;
-                var now = DateTime.Now;
                 var tsOneMinute = new TimeSpan(0, 1, 0);
                 DateTime? oneMinuteSap = null;
                 for (int ixLine = 0; ixLine < lenght; ixLine++)
@@ -217,8 +214,7 @@ namespace Server.SF_CeDiManager
                         }
 
                         // Righe dell'articolo:
-                        var delimiterCount = line_Var.Where((w) => w == '!').Count();
-                        var lineArr = line_Var.Split(delimiter_Vars, StringSplitOptions.None).ToArray();
+                        var lineArr = line_Var.Split(delimiter_Vars, StringSplitOptions.None);
 
                         #region Articolo
                         // Only lines starting with "I" are imported, and other lines are skipped
@@ -226,10 +222,10 @@ namespace Server.SF_CeDiManager
                         // shorter line throws and is recorded in the errors with its text.
                         if (line_Var.StartsWith("I"))
                         {
-                            var codePrincipale = lineArr[1]?.Trim();
-                            var codeOttico = lineArr[2]?.Trim();
+                            var codePrincipale = lineArr[1].Trim();
+                            var codeOttico = lineArr[2].Trim();
 
-                            var descShort = lineArr[3]?.Trim();
+                            var descShort = lineArr[3].Trim();
                             // Price is in cents: "1250" gives 12.50.
                             var pricetx = lineArr[4].Trim();
                             var vatCodeTx = lineArr[5].Trim();
@@ -246,8 +242,8 @@ namespace Server.SF_CeDiManager
                             var primaryReference = string.IsNullOrEmpty(lineArr[58].Trim()) ? codePrincipale : lineArr[58].Trim(); //quella riga del riferimento articolo fornitore
                             // A short description starting with '*' also puts '*' in front of the
                             // long one.
-                            var descLongTextTx = descShort.StartsWith("*") ? "*" + (lineArr[59]?.Trim()) : (lineArr[59]?.Trim());
-                            var depOtt = lineArr[72]?.Trim();
+                            var descLongTextTx = descShort.StartsWith("*") ? "*" + lineArr[59].Trim() : lineArr[59].Trim();
+                            var depOtt = lineArr[72].Trim();
 
                             // The VAT field is a percentage: 22 gives 0.22.
                             var vatValue = Math.Round(vatCodeTx.Trim().Replace('.', ',').ToDouble() / 100, 2);
@@ -305,7 +301,7 @@ namespace Server.SF_CeDiManager
                                 // reference.
                                 if (itemOffers.TryGetValue(dep.Trim(), out var offerItem))
                                 {
-                                    var description = offerItem?[3];
+                                    var description = offerItem[3];
                                     // Equal descriptions give equal codes, and different
                                     // descriptions can give the same code.
                                     var promoCode = description.GetHashCode();
@@ -325,7 +321,7 @@ namespace Server.SF_CeDiManager
                                     // The end date is built the same way from fields 11, 12 and
                                     // 13.
                                     var toDate = new DateTime((daysFromCreationDateLimit.GetValueOrDefault(1)), (monthFromCreationDateLimit.GetValueOrDefault(1)), (dayFromCreationDateLimit.GetValueOrDefault(1)));
-                                    var patternType = offerItem?[28]?.Trim();
+                                    var patternType = offerItem[28].Trim();
 
                                     double? newPrice = default;
                                     var promoCategory = PromoCategory.STD;
@@ -354,7 +350,7 @@ namespace Server.SF_CeDiManager
                                             {
                                                 // Pattern 11 stores field 31 as a negative amount in
                                                 // cents: 150 gives -1.50.
-                                                newPrice = -Math.Round((1.0 * temp2) / 100.0, 2);
+                                                newPrice = -Math.Round(temp2 / 100.0, 2);
                                             }
                                             break;
 
@@ -367,7 +363,7 @@ namespace Server.SF_CeDiManager
                                             {
                                                 // Pattern 25 stores field 31 as a positive amount in
                                                 // cents: 150 gives 1.50.
-                                                newPrice = Math.Round((1.0 * temp2) / 100.0, 2);
+                                                newPrice = Math.Round(temp2 / 100.0, 2);
                                             }
                                             break;
 
@@ -380,7 +376,7 @@ namespace Server.SF_CeDiManager
                                             {
                                                 // Pattern 26 gives the same positive price as
                                                 // pattern 25.
-                                                newPrice = Math.Round((1.0 * temp2) / 100.0, 2);
+                                                newPrice = Math.Round(temp2 / 100.0, 2);
                                             }
                                             break;
                                     }
@@ -415,17 +411,15 @@ namespace Server.SF_CeDiManager
                             {
                                 if (!string.IsNullOrEmpty(codePrincipale))
                                 {
-                                    var code = codePrincipale;
-
                                     BarcodeType type;
                                     // The barcode type depends only on length: 13 gives EAN13, 8
                                     // gives EAN8, anything else NotDefined. No check digit is
                                     // verified.
-                                    if (code.Length == 13)
+                                    if (codePrincipale.Length == 13)
                                     {
                                         type = BarcodeType.EAN13;
                                     }
-                                    else if (code.Length == 8)
+                                    else if (codePrincipale.Length == 8)
                                     {
                                         type = BarcodeType.EAN8;
                                     }
@@ -434,7 +428,6 @@ namespace Server.SF_CeDiManager
                                         type = BarcodeType.NotDefined;
                                     }
 
-                                    var multiplier = 1;
                                     importBarcodes.Add(new ImportBarcodeModel()
                                     {
                                         SupplierId = _serverConfig.CeDiSupplierId.GetValueOrDefault(),
@@ -444,8 +437,8 @@ namespace Server.SF_CeDiManager
                                         ImportState = _serverConfig.CeDiAutoImport ? ImportState.ToBeProcessed : ImportState.Pending,
                                         ErrorCount = 0,
 
-                                        Barcode = code,
-                                        Multiplier = multiplier,
+                                        Barcode = codePrincipale,
+                                        Multiplier = 1,
                                         BarcodeType = type,
                                     });
                                 }
@@ -524,14 +517,13 @@ namespace Server.SF_CeDiManager
                 // Delete removed Promo from
                 _dbItems.DeletePromoFromItemCode(closedItemRefs.Distinct());
 
-                var file2 = new FileInfo(fileName);
                 string fileNameError = fileName + ".error";
                 _iDbEvent.AddOrUpdateEvent(new EventModel()
                 {
                     HeaderKey = nameof(EventMager.VarItemsImportedHeader),
-                    HeaderParams = new[] { file2.Name, errors.Count.ToString() },
+                    HeaderParams = new[] { fileVar.Name, errors.Count.ToString() },
                     BodyKey = errors.Count > 0 ? nameof(EventMager.VarItemsImportedBody) : nameof(EventMager.VarItemsImportedHeader),
-                    BodyParams = errors.Count > 0 ? new[] { file2.Name, errors.Count.ToString(), fileNameError } : new[] { file2.Name, errors.Count.ToString() },
+                    BodyParams = errors.Count > 0 ? new[] { fileVar.Name, errors.Count.ToString(), fileNameError } : new[] { fileVar.Name, errors.Count.ToString() },
 
                     Priority = Priority.High,
                     Checked = false,
@@ -539,11 +531,11 @@ namespace Server.SF_CeDiManager
                 });
 
                 // CreateDirectory does nothing when the folder already exists.
-                Directory.CreateDirectory(file2.DirectoryName + @"\PV_OLD");
+                Directory.CreateDirectory(fileVar.DirectoryName + @"\PV_OLD");
                 // The archive name holds the time to the minute. File.Move throws if that name
                 // already exists, for example when a file with the same name is imported twice
                 // within a minute. The file then stays in place and is imported again next cycle.
-                File.Move(fileName, file2.DirectoryName + @"\PV_OLD\" + file2.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old");
+                File.Move(fileName, fileVar.DirectoryName + @"\PV_OLD\" + fileVar.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old");
 
                 if (fileNameOffers != null)
                 {
@@ -591,7 +583,7 @@ namespace Server.SF_CeDiManager
                 var fileDep = new FileInfo(fileName);
                 foreach (var departmet in content)
                 {
-                    var vars = departmet.Split(delimiter_Vars, StringSplitOptions.None).ToArray();
+                    var vars = departmet.Split(delimiter_Vars, StringSplitOptions.None);
                     // A line without a '!', such as a blank one, has no field 1 and is skipped.
                     if (vars.Length > 1)
                     {
@@ -612,7 +604,6 @@ namespace Server.SF_CeDiManager
                 var errors = new List<string>();
                 var closedItemRefs = new List<string>();
                 var lenght = content.Count;
-                var now = DateTime.Now;
                 var tsOneMinute = new TimeSpan(0, 1, 0);
 
                 foreach (var row in departments)
@@ -623,7 +614,7 @@ namespace Server.SF_CeDiManager
                         {
                             // Each department uses its own context, so one failure does not undo
                             // the others.
-                            using (var db = new DatabaseEntities(true, (int?)600))
+                            using (var db = new DatabaseEntities(true, 600))
                             {
                                 // An existing department keeps its ticket flags, and only its name
                                 // from field 2 is changed.
@@ -655,22 +646,21 @@ namespace Server.SF_CeDiManager
                 // Delete removed Promo from
                 _dbItems.DeletePromoFromItemCode(closedItemRefs.Distinct());
 
-                var file2 = new FileInfo(fileName);
                 string fileNameError = fileName + ".error";
                 _iDbEvent.AddOrUpdateEvent(new EventModel()
                 {
                     HeaderKey = nameof(EventMager.VarItemsImportedHeader),
-                    HeaderParams = new[] { file2.Name, errors.Count.ToString() },
+                    HeaderParams = new[] { fileDep.Name, errors.Count.ToString() },
                     BodyKey = errors.Count > 0 ? nameof(EventMager.VarItemsImportedBody) : nameof(EventMager.VarItemsImportedHeader),
-                    BodyParams = errors.Count > 0 ? new[] { file2.Name, errors.Count.ToString(), fileNameError } : new[] { file2.Name, errors.Count.ToString() },
+                    BodyParams = errors.Count > 0 ? new[] { fileDep.Name, errors.Count.ToString(), fileNameError } : new[] { fileDep.Name, errors.Count.ToString() },
 
                     Priority = Priority.High,
                     Checked = false,
                     Timestamp = DateTime.Now
                 });
 
-                Directory.CreateDirectory(file2.DirectoryName + @"\PV_OLD");
-                File.Move(fileName, file2.DirectoryName + @"\PV_OLD\" + file2.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old");
+                Directory.CreateDirectory(fileDep.DirectoryName + @"\PV_OLD");
+                File.Move(fileName, fileDep.DirectoryName + @"\PV_OLD\" + fileDep.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old");
 
                 if (errors.Count > 0)
                 {

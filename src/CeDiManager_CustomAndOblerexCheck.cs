@@ -53,7 +53,7 @@ namespace Server.SF_CeDiManager
                         // 1.
                         var countSeparators = line.Where(w => w == '|').Count();
 
-                        var values = line.Split('|').ToArray();
+                        var values = line.Split('|');
 
                         if (line.StartsWith("I"))
                         {
@@ -154,7 +154,7 @@ namespace Server.SF_CeDiManager
                                 Balance = unitsByBalance.ToIntOrNull(),
                                 Plu = plu.ToIntOrNull(),
                                 PluType = pluType.ToIntOrNull().ToEnumOrNull<PluType>(),
-                                VariablePricePlu = variablePricePlu == "0" ? true : false,
+                                VariablePricePlu = variablePricePlu == "0",
                                 CategoryItem = groupCode,
                                 CashCategory = cashCategory,
                                 CashCategoryOrder = cashCategoryOrder.ToIntOrNull()
@@ -245,8 +245,8 @@ namespace Server.SF_CeDiManager
 
                             // Both dates must parse as ddMMyy under the current culture. Otherwise
                             // the promotion line is dropped without being added to the error list.
-                            if (DateTime.TryParseExact(dFrom, "ddMMyy", null, System.Globalization.DateTimeStyles.None, out DateTime dtFrom) == true &&
-                                DateTime.TryParseExact(dTo, "ddMMyy", null, System.Globalization.DateTimeStyles.None, out DateTime dtTo) == true)
+                            if (DateTime.TryParseExact(dFrom, "ddMMyy", null, System.Globalization.DateTimeStyles.None, out DateTime dtFrom) &&
+                                DateTime.TryParseExact(dTo, "ddMMyy", null, System.Globalization.DateTimeStyles.None, out DateTime dtTo))
                             {
                                 if (promoType == "TP" && int.TryParse(priceOffer, out int pricedOffer) && int.TryParse(price, out int pricesInt))
                                 {
@@ -265,7 +265,7 @@ namespace Server.SF_CeDiManager
                                         Price = Math.Round(pricesInt / 100.0, 2),
                                         FromDate = dtFrom,
                                         ToDate = dtTo,
-                                        OnlyFidelity = fidelity == "1" ? true : false,
+                                        OnlyFidelity = fidelity == "1",
                                         TriggerQuantity = quantityPurchase.ToIntOrNull()
 
                                     });
@@ -296,7 +296,7 @@ namespace Server.SF_CeDiManager
                                                 Price = Math.Round(pricesIntMulti / 100.0, 2),
                                                 FromDate = dtFrom,
                                                 ToDate = dtTo,
-                                                OnlyFidelity = fidelity == "1" ? true : false,
+                                                OnlyFidelity = fidelity == "1",
                                                 Take = take,
                                                 Buy = buy
                                             });
@@ -360,7 +360,7 @@ namespace Server.SF_CeDiManager
                     if (lastStatusUpdate != null && (DateTime.Now - lastStatusUpdate) <= timeSpanToStatusUpdate)
                         continue;
 
-                    double percentage = Math.Round((double)i / (double)maxProgres, 2);
+                    double percentage = Math.Round((double)i / maxProgres, 2);
                     Logger.Info(string.Format("Import of file: {0}{1}Percentage:{2} %", fileName, Environment.NewLine, percentage * 100), 3000);
                     // The start notice is posted only once per file, on the first report.
                     if (lastStatusUpdate == null)
@@ -426,7 +426,6 @@ namespace Server.SF_CeDiManager
         {
             if (File.Exists(_serverConfig.CeDiImportItemsFilePath))
             {
-                FileInfo fi = new FileInfo(_serverConfig.CeDiImportItemsFilePath);
                 importOblerexItems(_serverConfig.CeDiImportItemsFilePath);
             }
             else if (Directory.Exists(_serverConfig.CeDiImportItemsFilePath))

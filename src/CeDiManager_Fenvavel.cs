@@ -214,10 +214,9 @@ namespace Server.SF_CeDiManager
                 var fileInfo = new FileInfo(filePath);
 
                 var errorFileName = filePath + ".error";
-                var eventloged = _iDbEvent;
                 // Unlike the barcode import, this event always uses the body key and names the
                 // error file, even with zero errors.
-                eventloged.AddOrUpdateEvent(new EventModel()
+                _iDbEvent.AddOrUpdateEvent(new EventModel()
                 {
                     HeaderKey = "PromoImportedHeader",
                     HeaderParams = new[] { fileInfo.Name, error.Count.ToString() },
@@ -229,12 +228,11 @@ namespace Server.SF_CeDiManager
                 });
 
                 Directory.CreateDirectory(fileInfo.DirectoryName + "\\OF_OLD");
-                var f1 = filePath;
                 // The archive name has minute resolution. File.Move throws on an existing target,
                 // and the outer catch then leaves the source in place without writing the error
                 // file.
                 var f2 = fileInfo.DirectoryName + "\\OF_OLD\\" + fileInfo.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old";
-                System.IO.File.Move(f1, f2);
+                File.Move(filePath, f2);
 
                 // The error file stays next to the input and is appended to, so entries accumulate
                 // across runs.
@@ -359,8 +357,7 @@ namespace Server.SF_CeDiManager
                 var fileInfo = new FileInfo(filePath);
 
                 var errorFileName = filePath + ".error";
-                var eventloged = _iDbEvent;
-                eventloged.AddOrUpdateEvent(new EventModel()
+                _iDbEvent.AddOrUpdateEvent(new EventModel()
                 {
                     HeaderKey = "DocImportedHeader",
                     HeaderParams = new[] { fileInfo.Name, error.Count.ToString() },
@@ -372,11 +369,10 @@ namespace Server.SF_CeDiManager
                 });
 
                 Directory.CreateDirectory(fileInfo.DirectoryName + "\\BH_OLD");
-                var f1 = filePath;
                 var f2 = fileInfo.DirectoryName + "\\BH_OLD\\" + fileInfo.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old";
                 // The archive name has minute resolution. File.Move throws on an existing target,
                 // and the source then stays in place with no error file written.
-                System.IO.File.Move(f1, f2);
+                File.Move(filePath, f2);
                 if (error.Count > 0)
                     File.AppendAllLines(errorFileName, error);
 

@@ -24,9 +24,6 @@ namespace Server.SF_CeDiManager
         {
             try
             {
-                var dtNow = DateTime.Now;
-                var now = dtNow.ToString("ddMMyy_HHmm");
-
                 var suppsDic = new Dictionary<string, long>();
 
                 var lines = File.ReadAllLines(filePath).ToList();
@@ -199,7 +196,7 @@ namespace Server.SF_CeDiManager
                                     Department = department,
                                     Category = family,
                                     ListCost = listCost,
-                                    PxC = PxC.ToInt(),
+                                    PxC = PxC,
                                     CxS = maxC,
                                     SxP = maxS,
                                     UM = um,
@@ -598,9 +595,8 @@ namespace Server.SF_CeDiManager
                 // one minute makes File.Move throw. The outer catch then logs it, and no event or
                 // error file is written, although the staged data is already saved.
                 Directory.CreateDirectory(f.DirectoryName + "\\PV_OLD");
-                var filePathOld = filePath;
                 var filePathN = f.DirectoryName + "\\PV_OLD\\" + f.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old";
-                File.Move(filePathOld, filePathN);
+                File.Move(filePath, filePathN);
                 // Built from the original path, so the error file sits beside the incoming file,
                 // not in PV_OLD. It is appended, so errors from repeated runs accumulate.
                 var filePathError = filePath + ".error";

@@ -1,9 +1,3 @@
-#region CeDiManager_Veltatec
-
-#undef PRODUCTION
-
-#endregion
-
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -40,7 +34,7 @@ namespace Server.SF_CeDiManager
                 var fi = new FileInfo(filePath);
                 // Text before the first underscore of the file name, or the whole name when there
                 // is none.
-                var cediCode = fi.Name.Split('_')?[0];
+                var cediCode = fi.Name.Split('_')[0];
 
                 var errFilePath = filePath + ".error";
 
@@ -191,13 +185,11 @@ namespace Server.SF_CeDiManager
                 // The file is archived as BH_OLD\<name>_yyyyMMdd_HHmm.old beside it, even when
                 // lines were rejected.
                 Directory.CreateDirectory(fi.DirectoryName + "\\BH_OLD");
-                var newPath = filePath;
-
                 var fileNameParts = new[]
                 {
                     fi.DirectoryName, @"\BH_OLD\", fi.Name, "_", DateTime.Now.ToString("yyyyMMdd_HHmm"), ".old"
                 };
-                File.Move(newPath, string.Concat(fileNameParts));
+                File.Move(filePath, string.Concat(fileNameParts));
 
                 // Errors are appended, so the error file builds up across runs of the same path.
                 if (errors.Count > 0)

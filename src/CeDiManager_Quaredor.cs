@@ -127,10 +127,9 @@ namespace Server.SF_CeDiManager
                 var fileInfo = new FileInfo(fileName);
 
                 var errorFileName = fileName + ".error";
-                var eventloged = _iDbEvent;
                 // With no errors, the body reuses the header key and leaves out the error file
                 // name.
-                eventloged.AddOrUpdateEvent(new EventModel()
+                _iDbEvent.AddOrUpdateEvent(new EventModel()
                 {
                     HeaderKey = "BarcodeImportedHeader",
                     HeaderParams = new[] { fileInfo.Name, error.Count.ToString() },
@@ -142,12 +141,11 @@ namespace Server.SF_CeDiManager
                 });
 
                 Directory.CreateDirectory(fileInfo.DirectoryName + "\\EC_OLD");
-                var f1 = fileName;
                 // The archive name has minute resolution. File.Move throws if that name already
                 // exists, and the outer catch then leaves the source in place and writes no error
                 // file.
                 var f2 = fileInfo.DirectoryName + "\\EC_OLD\\" + fileInfo.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old";
-                System.IO.File.Move(f1, f2);
+                File.Move(fileName, f2);
                 // The error file sits next to the input under its original name and is appended
                 // to, so it collects entries across runs.
                 if (error.Count > 0)

@@ -43,7 +43,7 @@ namespace Server.SF_CeDiManager
 
                         // The field holds the rate in ten-thousandths: "02100" gives 2100 / 10000
                         // = 0.21.
-                        var vat = Math.Round((double)(line.Substring(117, 5).Trim().ToDouble() / 10000d), 2);
+                        var vat = Math.Round(line.Substring(117, 5).Trim().ToDouble() / 10000d, 2);
 
                         var um = line.Substring(230, 2).Trim().ToEnumValue<UMs>();
 
@@ -62,11 +62,11 @@ namespace Server.SF_CeDiManager
                             SupplierId = _serverConfig.CeDiSupplierId ?? 0,
                             Reference = line.Substring(7, 7).Trim(),
                             DescriptionShort = line.Substring(47, 12).Trim(),
-                            Price = Math.Round((double)line.Substring(66, 7).Trim().ToInt() / 100d, 2),
+                            Price = Math.Round(line.Substring(66, 7).Trim().ToInt() / 100d, 2),
                             Description = line.Substring(73, 34).Trim(),
                             VatValue = vat == 0.99 ? 0 : vat,
                             Department = line.Substring(172, 3).ToIntOrNull(),
-                            ListCost = Math.Round((double)(line.Substring(126, 7).Trim().ToDouble() / 100d), 2),
+                            ListCost = Math.Round(line.Substring(126, 7).Trim().ToDouble() / 100d, 2),
                             PxC = line.Substring(179, 3).Trim().ToInt(),
                             SxP = 1,
                             CxS = 1,
@@ -164,8 +164,8 @@ namespace Server.SF_CeDiManager
                             SupplierId = _serverConfig.CeDiSupplierId ?? 0,
                             Reference = line.Substring(82, 7).Trim(),
                             Description = line.Substring(10, 34).Trim(),
-                            PricePromo = Math.Round((double)line.Substring(98, 7).Trim().ToInt() / 100d, 2),
-                            Price = Math.Round((double)line.Substring(105, 7).Trim().ToInt() / 100d, 2),
+                            PricePromo = Math.Round(line.Substring(98, 7).Trim().ToInt() / 100d, 2),
+                            Price = Math.Round(line.Substring(105, 7).Trim().ToInt() / 100d, 2),
                             FromDate = fromDate,
                             ToDate = toDate,
                             PromoCode = promoCode,
@@ -189,8 +189,8 @@ namespace Server.SF_CeDiManager
                             SupplierId = _serverConfig.CeDiSupplierId ?? 0,
                             Reference = line.Substring(82, 7).Trim(),
                             Description = line.Substring(10, 34).Trim(),
-                            PricePromo = Math.Round((double)line.Substring(112, 7).Trim().ToInt() / 100d, 2),
-                            Price = Math.Round((double)line.Substring(119, 7).Trim().ToInt() / 100d, 2),
+                            PricePromo = Math.Round(line.Substring(112, 7).Trim().ToInt() / 100d, 2),
+                            Price = Math.Round(line.Substring(119, 7).Trim().ToInt() / 100d, 2),
                             FromDate = fromDate,
                             ToDate = toDate,
                             PromoCode = promoCode,
@@ -229,7 +229,7 @@ namespace Server.SF_CeDiManager
                     );
 
                 if (errors.Count > 0)
-                    File.AppendAllLines(fileName + ".error", errors);
+                    File.AppendAllLines(fileErrorName, errors);
             }
             catch (Exception ex)
             {
@@ -272,7 +272,7 @@ namespace Server.SF_CeDiManager
                             Reference = line.Substring(50, 8).Trim(),
                             Description = line.Substring(73, 34).Trim(),
                             PxC = line.Substring(110, 4).Trim().ToInt(),
-                            Quantity = Math.Round((double)(line.Substring(114, 8).Trim().ToDouble() / 100d), 2),
+                            Quantity = Math.Round(line.Substring(114, 8).Trim().ToDouble() / 100d, 2),
                             Price = Math.Round(line.Substring(124, 5).Trim().ToInt() / 100d, 2),
                             VatValue = line.Substring(136, 2).ToDouble() / 100d
                         });
@@ -428,7 +428,7 @@ namespace Server.SF_CeDiManager
                     );
 
                 if (errors.Count > 0)
-                    File.AppendAllLines(fileName + ".error", errors);
+                    File.AppendAllLines(fileErrorName, errors);
             }
             catch (Exception ex)
             {

@@ -191,7 +191,7 @@ namespace Server.SF_CeDiManager
 
                 // The CEDI code is the file name up to the first '_'. A name with no '_' gives the
                 // whole name, extension included.
-                var cedicode = fileinfo.Name.Split('_')?[0];
+                var cedicode = fileinfo.Name.Split('_')[0];
                 var errorPath = filePath + ".error";
 
 

@@ -138,7 +138,7 @@ namespace Server.SF_CeDiManager
                                     // Money fields hold thousandths of a euro, so "0000001990" is
                                     // 1.99.
                                     double valuePromo = (line.Substring(94, 10).Trim().ToDouble() / 1000);
-                                    int iVaRateID = (int)(line.Substring(104, 2).ToIntOrNull() ?? 22);
+                                    int iVaRateID = line.Substring(104, 2).ToIntOrNull() ?? 22;
                                     iva = Math.Round(iVaRateID / 100.0, 2);
 
                                     // Only VAT rates of 0, 4, 10 and 22 percent are kept, and
@@ -263,7 +263,7 @@ namespace Server.SF_CeDiManager
                                             Department = department,
                                             Category = category,
                                             ListCost = newPrice,
-                                            PxC = pxc.ToInt(),
+                                            PxC = pxc,
                                             CxS = Convert.ToInt32(cxs),
                                             SxP = Convert.ToInt32(sxp),
                                             UM = um,
@@ -767,11 +767,10 @@ namespace Server.SF_CeDiManager
                         result.Add(DateTime.Now.ToString("G") + " - " + filePath + " - Error insert Promo.");
 
                     Directory.CreateDirectory(info.DirectoryName + "\\PV_OLD");
-                    var filead = filePath;
                     // The archive name carries the minute only. A second file with the same name
                     // in the same minute makes File.Move throw, and the outer catch then skips the
                     // event, the companion move and the error log.
-                    System.IO.File.Move(filead, info.DirectoryName + "\\PV_OLD\\" + info.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old");
+                    File.Move(filePath, info.DirectoryName + "\\PV_OLD\\" + info.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old");
                     // The error log sits beside the input path rather than in PV_OLD, and
                     // AppendAllLines adds to it across runs.
                     string errorLogs = filePath + ".error";
@@ -790,10 +789,9 @@ namespace Server.SF_CeDiManager
                     if (importExt)
                     {
                         var infoExt = new System.IO.FileInfo(fileExt);
-                        var fileadExt = fileExt;
                         // The companion file is archived only after the main file and the event,
                         // using the lower-cased path built at the start.
-                        System.IO.File.Move(fileadExt, infoExt.DirectoryName + "\\PV_OLD\\" + infoExt.Name + "_ing_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old");
+                        File.Move(fileExt, infoExt.DirectoryName + "\\PV_OLD\\" + infoExt.Name + "_ing_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old");
                     }
 
                     if (result.Count > 0)
