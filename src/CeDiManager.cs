@@ -117,7 +117,7 @@ namespace Server.SF_CeDiManager
         }
         #endregion
 
-        #region ProcessImportBuffer
+        #region CustomDitron
 
         private void checkCustom_Ditron()
         {
@@ -193,10 +193,10 @@ namespace Server.SF_CeDiManager
 
                 var errors = new List<string>();
                 var closedItemRefs = new List<string>();
-                var lenght = lines.Count;
+                var length = lines.Count;
                 var tsOneMinute = new TimeSpan(0, 1, 0);
-                DateTime? oneMinuteSap = null;
-                for (int ixLine = 0; ixLine < lenght; ixLine++)
+                DateTime? lastProgressLog = null;
+                for (int ixLine = 0; ixLine < length; ixLine++)
                 {
                     var line_Var = lines[ixLine];
                     // The buffers are recreated for every line, so each line is written in its own
@@ -305,22 +305,22 @@ namespace Server.SF_CeDiManager
                                     // Equal descriptions give equal codes, and different
                                     // descriptions can give the same code.
                                     var promoCode = description.GetHashCode();
-                                    var DaysFromCreationDateLmit = offerItem[8].ToIntOrNull() + 2000;
-                                    var monthFromCreationDateLmit = offerItem[7].ToIntOrNull();
-                                    var dayFromCreationDateLmit = offerItem[6].ToIntOrNull();
+                                    var fromYear = offerItem[8].ToIntOrNull() + 2000;
+                                    var fromMonth = offerItem[7].ToIntOrNull();
+                                    var fromDay = offerItem[6].ToIntOrNull();
 
                                     // Day, month and two-digit year come from fields 6, 7 and 8,
                                     // so 15, 3 and 24 give 15 March 2024. A missing field becomes
                                     // 1, so a missing year gives year 1. An impossible date throws
                                     // and the line goes to the error list.
-                                    var fromDate = new DateTime((DaysFromCreationDateLmit.GetValueOrDefault(1)), (monthFromCreationDateLmit.GetValueOrDefault(1)), (dayFromCreationDateLmit.GetValueOrDefault(1)));
-                                    var daysFromCreationDateLimit = offerItem[13].ToIntOrNull() + 2000;
-                                    var monthFromCreationDateLimit = offerItem[12].ToIntOrNull();
-                                    var dayFromCreationDateLimit = offerItem[11].ToIntOrNull();
+                                    var fromDate = new DateTime((fromYear.GetValueOrDefault(1)), (fromMonth.GetValueOrDefault(1)), (fromDay.GetValueOrDefault(1)));
+                                    var toYear = offerItem[13].ToIntOrNull() + 2000;
+                                    var toMonth = offerItem[12].ToIntOrNull();
+                                    var toDay = offerItem[11].ToIntOrNull();
 
                                     // The end date is built the same way from fields 11, 12 and
                                     // 13.
-                                    var toDate = new DateTime((daysFromCreationDateLimit.GetValueOrDefault(1)), (monthFromCreationDateLimit.GetValueOrDefault(1)), (dayFromCreationDateLimit.GetValueOrDefault(1)));
+                                    var toDate = new DateTime((toYear.GetValueOrDefault(1)), (toMonth.GetValueOrDefault(1)), (toDay.GetValueOrDefault(1)));
                                     var patternType = offerItem[28].Trim();
 
                                     double? newPrice = default;
@@ -328,9 +328,9 @@ namespace Server.SF_CeDiManager
                                     var take = 0;
                                     var buy = 0;
 
-                                    int temp = 0;
-                                    int temp1 = 0;
-                                    int temp2 = 0;
+                                    int flag23 = 0;
+                                    int flag30 = 0;
+                                    int amountCents = 0;
                                     // Only patterns 11, 25 and 26 set a price, and only when
                                     // fields 23 and 30 are both 1. Pattern 5 fills take and buy
                                     // but sets no price, so no promotion row is written for it.
@@ -342,41 +342,41 @@ namespace Server.SF_CeDiManager
                                             break;
 
                                         case "11":
-                                            temp = offerItem[23].ToInt();
-                                            temp1 = offerItem[30].ToInt();
-                                            temp2 = offerItem[31].ToInt();
+                                            flag23 = offerItem[23].ToInt();
+                                            flag30 = offerItem[30].ToInt();
+                                            amountCents = offerItem[31].ToInt();
                                             offerItem[35].ToInt();
-                                            if (temp == 1 && temp1 == 1)
+                                            if (flag23 == 1 && flag30 == 1)
                                             {
                                                 // Pattern 11 stores field 31 as a negative amount in
                                                 // cents: 150 gives -1.50.
-                                                newPrice = -Math.Round(temp2 / 100.0, 2);
+                                                newPrice = -Math.Round(amountCents / 100.0, 2);
                                             }
                                             break;
 
                                         case "25":
-                                            temp = offerItem[23].ToInt();
-                                            temp1 = offerItem[30].ToInt();
-                                            temp2 = offerItem[31].ToInt();
+                                            flag23 = offerItem[23].ToInt();
+                                            flag30 = offerItem[30].ToInt();
+                                            amountCents = offerItem[31].ToInt();
                                             offerItem[35].ToInt();
-                                            if (temp == 1 && temp1 == 1)
+                                            if (flag23 == 1 && flag30 == 1)
                                             {
                                                 // Pattern 25 stores field 31 as a positive amount in
                                                 // cents: 150 gives 1.50.
-                                                newPrice = Math.Round(temp2 / 100.0, 2);
+                                                newPrice = Math.Round(amountCents / 100.0, 2);
                                             }
                                             break;
 
                                         case "26":
-                                            temp = offerItem[23].ToInt();
-                                            temp1 = offerItem[30].ToInt();
-                                            temp2 = offerItem[31].ToInt();
+                                            flag23 = offerItem[23].ToInt();
+                                            flag30 = offerItem[30].ToInt();
+                                            amountCents = offerItem[31].ToInt();
                                             offerItem[35].ToInt();
-                                            if (temp == 1 && temp1 == 1)
+                                            if (flag23 == 1 && flag30 == 1)
                                             {
                                                 // Pattern 26 gives the same positive price as
                                                 // pattern 25.
-                                                newPrice = Math.Round(temp2 / 100.0, 2);
+                                                newPrice = Math.Round(amountCents / 100.0, 2);
                                             }
                                             break;
                                     }
@@ -485,24 +485,24 @@ namespace Server.SF_CeDiManager
                     }
 
                     //* progress control
-                    if (oneMinuteSap != null
-                        && (DateTime.Now - oneMinuteSap)?.TotalMilliseconds <= tsOneMinute.TotalMilliseconds)
+                    if (lastProgressLog != null
+                        && (DateTime.Now - lastProgressLog)?.TotalMilliseconds <= tsOneMinute.TotalMilliseconds)
                     {
                         continue;
                     }
                     else
                     {
-                        var percentage = Math.Round(ixLine / (double)lenght, 2);
+                        var percentage = Math.Round(ixLine / (double)length, 2);
                         Logger.Info($"Import of file: {fileName}{Environment.NewLine}Percentage:{percentage * 100} %");
 
-                        if (oneMinuteSap == null)
+                        if (lastProgressLog == null)
                         {
                             _iDbEvent.AddOrUpdateEvent(new EventModel()
                             {
                                 HeaderKey = nameof(EventMager.StartVarItemsImportedHeader),
                                 HeaderParams = new[] { fileName },
                                 BodyKey = nameof(EventMager.StartVarItemsImportedBody),
-                                BodyParams = new[] { fileName, lenght.ToString() },
+                                BodyParams = new[] { fileName, length.ToString() },
 
                                 Priority = Priority.Normal,
                                 Checked = false,
@@ -510,7 +510,7 @@ namespace Server.SF_CeDiManager
                             });
                         }
 
-                        oneMinuteSap = DateTime.Now;
+                        lastProgressLog = DateTime.Now;
                     }
                 }
 
@@ -581,9 +581,9 @@ namespace Server.SF_CeDiManager
                 var departments = new Dictionary<int, string[]>();
                 var delimiter_Vars = new string[] { "!" };
                 var fileDep = new FileInfo(fileName);
-                foreach (var departmet in content)
+                foreach (var department in content)
                 {
-                    var vars = departmet.Split(delimiter_Vars, StringSplitOptions.None);
+                    var vars = department.Split(delimiter_Vars, StringSplitOptions.None);
                     // A line without a '!', such as a blank one, has no field 1 and is skipped.
                     if (vars.Length > 1)
                     {
@@ -603,8 +603,6 @@ namespace Server.SF_CeDiManager
 
                 var errors = new List<string>();
                 var closedItemRefs = new List<string>();
-                var lenght = content.Count;
-                var tsOneMinute = new TimeSpan(0, 1, 0);
 
                 foreach (var row in departments)
                 {
@@ -674,7 +672,7 @@ namespace Server.SF_CeDiManager
         }
         #endregion
 
-        #region ProcessImportBuffer
+        #region Custom
         private void checkCustom_1()
         {
             try

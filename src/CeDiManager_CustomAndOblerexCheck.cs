@@ -90,8 +90,8 @@ namespace Server.SF_CeDiManager
                             _ = values[n++];
                             string measure = values[n++];
                             string height = values[n++];
-                            string longitude = values[n++];
-                            string thicknes = values[n++];
+                            string length = values[n++];
+                            string thickness = values[n++];
                             string unitsByBalance = values[n++];
                             string plu = values[n++];
                             string pluType = values[n++];
@@ -144,8 +144,8 @@ namespace Server.SF_CeDiManager
                                 Weight = pMUAttribute.IsWeight ? pMeasure : 0.0, // TIPO DE UNIDAD DE MEDIDA - SI ES PESO 
                                 Volume = pMUAttribute.IsVolume ? pMeasure : 0.0, // TIPO DE UNIDAD DE MEDIDA - SI ES VOLUMEN 
 
-                                Length = longitude.ToDoubleOrNull() ?? default,
-                                Thickness = thicknes.ToDoubleOrNull() ?? default,
+                                Length = length.ToDoubleOrNull() ?? default,
+                                Thickness = thickness.ToDoubleOrNull() ?? default,
 
                                 ItemState = itemsState.ToIntOrNull().ToEnumOrNull<ItemsState>(),
                                 Height = height.ToDoubleOrNull() ?? default,
@@ -183,7 +183,7 @@ namespace Server.SF_CeDiManager
                                     // EAN8, and anything else gives None.
                                     var barcodeType = codeBarcode.Length == 13 ? BarcodeType.EAN13 : codeBarcode.Length == 8 ? BarcodeType.EAN8 : BarcodeType.None;
                                     // A missing or non-numeric multiplier counts as 1.
-                                    var barcodeVincle = barcode_fields[1].ToIntOrNull() ?? 1;
+                                    var multiplier = barcode_fields[1].ToIntOrNull() ?? 1;
 
                                     importBarcodeModels.Add(new ImportBarcodeModel()
                                     {
@@ -193,7 +193,7 @@ namespace Server.SF_CeDiManager
                                         ImportState = _serverConfig.CeDiAutoImport ? ImportState.ImportPending : ImportState.PreImportReady,
                                         ErrorCount = 0,
                                         Barcode = codeBarcode,
-                                        Multiplier = barcodeVincle,
+                                        Multiplier = multiplier,
                                         BarcodeType = barcodeType,
                                     });
 
@@ -417,7 +417,7 @@ namespace Server.SF_CeDiManager
             }
         }
         #endregion
-        #region Check Custom_1
+        #region Check Oblerex
         /// <summary>
         /// Each configured path may be a single file, which is imported whatever its name, or a
         /// folder.

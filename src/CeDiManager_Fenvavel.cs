@@ -67,7 +67,7 @@ namespace Server.SF_CeDiManager
                             // Three implied decimals, so 12500 gives 12.5.
                             var percScont = h.ToInt() / 1000.0;
                             var tipricarico = i.ToInt();
-                            var risytretta = l.ToInt();
+                            var ristretta = l.ToInt();
                             // These two use the OrNull helper, so a bad CUM date does not reject
                             // the line. It only suppresses the Prize record.
                             var cfmffer = r.ToDateTimeExactOrNull("yyyyMMdd");
@@ -134,7 +134,7 @@ namespace Server.SF_CeDiManager
                                 if (e == "1")
                                 {
                                     // PROMOZIONE A CONDIZIONI
-                                    var isPromoSetItem = new ImportPromoModel()
+                                    var conditionalPromo = new ImportPromoModel()
                                     {
                                         PromoCategory = Common.Enum.PromoCategory.Conditional,
                                         ImportType = ImportType.ECR,
@@ -148,7 +148,7 @@ namespace Server.SF_CeDiManager
                                         PricePromo = percScont,
                                         PromoCode = c,
                                         Reference = b,
-                                        TriggerQuantity = risytretta,
+                                        TriggerQuantity = ristretta,
                                         TriggerItem = b,
                                         TriggerItemDescr = description
                                     };
@@ -156,17 +156,17 @@ namespace Server.SF_CeDiManager
                                     // Reference and TriggerItem are both set from b above, so this
                                     // branch always runs when e is 1. It uses the first price row
                                     // of the item.
-                                    if (isPromoSetItem.Reference == isPromoSetItem.TriggerItem)
+                                    if (conditionalPromo.Reference == conditionalPromo.TriggerItem)
                                     {
                                         // Quando il valore di uscita è identico al trigger imposto l'importo al prezzo ridotto significativo
-                                        var item = _dbItems.GetItem(new ItemsFilter() { ItemCode = b, WithPricingInfo = true }).PriceTable.FirstOrDefault();
+                                        var priceRow = _dbItems.GetItem(new ItemsFilter() { ItemCode = b, WithPricingInfo = true }).PriceTable.FirstOrDefault();
                                         // This simplifies to PricePromo - Price * TriggerQuantity.
                                         // With Price 2.00, TriggerQuantity 2 and PricePromo 5.00,
                                         // the result is 1.00.
-                                        isPromoSetItem.PricePromo = item.Price - ((item.Price * (isPromoSetItem.TriggerQuantity.Value + 1) - isPromoSetItem.PricePromo));
+                                        conditionalPromo.PricePromo = priceRow.Price - ((priceRow.Price * (conditionalPromo.TriggerQuantity.Value + 1) - conditionalPromo.PricePromo));
                                     }
 
-                                    importModels.Add(isPromoSetItem);
+                                    importModels.Add(conditionalPromo);
                                 }
 
                                 // FIDELITY CARD
@@ -286,12 +286,12 @@ namespace Server.SF_CeDiManager
 
                             // Dopo gli spazi il carattere di CR+LF
 
-                            var uom = n.ToInt();
+                            var packCount = n.ToInt();
                             // Quantity carries 3 implied decimals, so 1500 becomes 1.5.
                             var wgt = l.ToInt() / 1000.0;
                             // Pieces per pack is quantity divided by the pack count; for example,
                             // 12.0 over 6 gives 2.
-                            var pxc = (wgt / uom).ToInt();
+                            var pxc = (wgt / packCount).ToInt();
 
                             // An empty VAT field, or one starting with E, is imported as 0.
                             if (i.IsNullOrEmpties()) i = "0";

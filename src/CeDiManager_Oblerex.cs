@@ -30,7 +30,7 @@ namespace Server.SF_CeDiManager
 
                 FileInfo f = new FileInfo(filePath);
 
-                var TargetsLog = new List<string>();           // error log
+                var errors = new List<string>();           // error log
                 var listItems = new List<ImportItemModel>();           // ITEM
                 var listBarcodes = new List<ImportBarcodeModel>();           // BARCODE
                 var listPromos = new List<ImportPromoModel>();          // PROMOTION
@@ -55,10 +55,10 @@ namespace Server.SF_CeDiManager
                         // characters throws on the code field and is logged as a line error.
                         if (line.IsNullOrEmpties()) continue;
 
-                        var TPLLIN = line.Substring(0, 1);
+                        var lineType = line.Substring(0, 1);
                         var itemCode = line.Substring(1, 13).Trim();
 
-                        if (TPLLIN == "A") //Item
+                        if (lineType == "A") //Item
                         {
                             // An "A" line must be at least 319 characters long, or a later
                             // Substring throws and nothing from that line is staged.
@@ -157,12 +157,12 @@ namespace Server.SF_CeDiManager
                                 // becomes SxP and the quotient becomes CxS. For example, 12 gives
                                 // SxP 6 and CxS 2, a prime such as 11 gives 1 and 11, and 0 gives
                                 // 7 and 0 because 0 % 7 is 0.
-                                for (int f3 = 7; f3 > 0; f3--)
+                                for (int divisor = 7; divisor > 0; divisor--)
                                 {
-                                    if (pesoNeto % f3 == 0)
+                                    if (pesoNeto % divisor == 0)
                                     {
-                                        maxS = f3;
-                                        maxC = pesoNeto / f3;
+                                        maxS = divisor;
+                                        maxC = pesoNeto / divisor;
                                         break;
                                     }
                                 }
@@ -459,7 +459,7 @@ namespace Server.SF_CeDiManager
                             continue;
                         }
 
-                        if (TPLLIN == "E") //EAN14
+                        if (lineType == "E") //EAN14
                         {
                             // Barcodes belong to the reference on this "E" line itself, not to the
                             // preceding "A" line.
@@ -521,7 +521,7 @@ namespace Server.SF_CeDiManager
                             continue;
                         }
 
-                        if (TPLLIN == "F") //Dades del proveidor
+                        if (lineType == "F") //Dades del proveidor
                         {
                             var suppExtId = line.Substring(14, 5).Trim();
                             var supplierCodeFromAux = line.Substring(19, 13).Trim();
@@ -536,15 +536,15 @@ namespace Server.SF_CeDiManager
                             {
                                 var suppl = new SupplierModel { Society = supp, ImportAlias = suppExtId, UpdateBy = "CeDi", CreatedBy = "CeDi", CreationDate = DateTime.Now, UpdateDate = DateTime.Now };
 
-                                using (var q = new DatabaseEntities(true, 180))
+                                using (var db = new DatabaseEntities(true, 180))
                                 {
-                                    suId = q.Suppliers
+                                    suId = db.Suppliers
                                         .Where(w => w.ImportsAlias == suppExtId)
                                         .Select(s => s.ID)
                                         .FirstOrDefault();
                                     if (suId <= 0)
                                     {
-                                        suId = q.Suppliers
+                                        suId = db.Suppliers
                                             .Where(w => w.Society == supp)
                                             .Select(s => s.ID)
                                             .FirstOrDefault();
@@ -574,20 +574,20 @@ namespace Server.SF_CeDiManager
                         // lines after it.
                         Logger.Error(e);
                         // LINE PROCESING ERROR LOG.
-                        TargetsLog.Add(DateTime.Now.ToString("G") + " - " + line + " - " + e.Message + " ");
+                        errors.Add(DateTime.Now.ToString("G") + " - " + line + " - " + e.Message + " ");
                     }
                 }
 
                 // The three staging calls run independently. A failed one only adds a log entry,
                 // and the others and the archive step still run.
                 if (!_dbItems.AddOrUpdateImportModel(listItems.ToArray()))
-                    TargetsLog.Add(DateTime.Now.ToString("G") + " - " + filePath + " - Error insert Item.");
+                    errors.Add(DateTime.Now.ToString("G") + " - " + filePath + " - Error insert Item.");
 
                 if (!_dbItems.AddOrUpdateImportModel(listBarcodes.ToArray()))
-                    TargetsLog.Add(DateTime.Now.ToString("G") + " - " + filePath + " - Error insert Barcode.");
+                    errors.Add(DateTime.Now.ToString("G") + " - " + filePath + " - Error insert Barcode.");
 
                 if (!_dbItems.AddOrUpdateImportModel(listPromos.ToArray()))
-                    TargetsLog.Add(DateTime.Now.ToString("G") + " - " + filePath + " - Error insert Promo.");
+                    errors.Add(DateTime.Now.ToString("G") + " - " + filePath + " - Error insert Promo.");
 
 
                 // The source file is moved only after staging, whatever staging returned. The
@@ -608,15 +608,15 @@ namespace Server.SF_CeDiManager
                     HeaderKey = "DocImportedHeader",
                     HeaderParams = (new[]
                         {
-                            f.Name, "" + TargetsLog.Count
+                            f.Name, "" + errors.Count
                         }),
-                    BodyKey = TargetsLog.Count > 0 ? "DocImportedBody" : "DocImportedHeader",
-                    BodyParams = TargetsLog.Count > 0 ? (new[]
+                    BodyKey = errors.Count > 0 ? "DocImportedBody" : "DocImportedHeader",
+                    BodyParams = errors.Count > 0 ? (new[]
                         {
-                            f.Name, "" + TargetsLog.Count, filePathError
+                            f.Name, "" + errors.Count, filePathError
                         }) : (new[]
                         {
-                            f.Name, "" + TargetsLog.Count
+                            f.Name, "" + errors.Count
                         }),
                     Priority = Priority.Normal,
                     Checked = false,
@@ -624,8 +624,8 @@ namespace Server.SF_CeDiManager
                 });
                 // Written after the event is recorded, so the event is stored even if this append
                 // fails.
-                if (TargetsLog.Count > 0)
-                    File.AppendAllLines(filePathError, TargetsLog);
+                if (errors.Count > 0)
+                    File.AppendAllLines(filePathError, errors);
 
             }
             catch (Exception e)

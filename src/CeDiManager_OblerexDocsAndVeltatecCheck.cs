@@ -100,11 +100,11 @@ namespace Server.SF_CeDiManager
                                 // the point, then three digits of thousandths, so "12.500" gives
                                 // 12.5. A field shorter than six characters makes Substring throw,
                                 // and the line goes to the error list.
-                                var qtyį = qtyS.Substring(0, 2).Trim().ToIntOrNull();
-                                var qty2 = qtyS.Substring(3, 3).Trim().ToIntOrNull();
+                                var qtyWhole = qtyS.Substring(0, 2).Trim().ToIntOrNull();
+                                var qtyThousandths = qtyS.Substring(3, 3).Trim().ToIntOrNull();
 
-                                qtyDouble += qtyį.GetValueOrDefault();
-                                qtyDouble += qty2.GetValueOrDefault() / 1000.0;
+                                qtyDouble += qtyWhole.GetValueOrDefault();
+                                qtyDouble += qtyThousandths.GetValueOrDefault() / 1000.0;
                             }
                             else
                                 qty = qtyS.ToIntOrNull();
@@ -115,8 +115,8 @@ namespace Server.SF_CeDiManager
                             // A two-digit VAT field is a percentage, so "22" gives 0.22. Otherwise
                             // the VAT comes from the item linked to this supplier reference, with
                             // 0.22 when there is no match.
-                            if (int.TryParse(vat, out var vatValue1))
-                                vatValue = Math.Round(vatValue1 / 100.0, 2);
+                            if (int.TryParse(vat, out var vatPercent))
+                                vatValue = Math.Round(vatPercent / 100.0, 2);
                             else
                                 using (var dbOp = new DatabaseEntities(true, 180))
                                 {
@@ -210,12 +210,12 @@ namespace Server.SF_CeDiManager
         /// </summary>
         private void checkVeltatec()
         {
-            string[] allfiles = new string[] { };
+            string[] varFiles = new string[] { };
 
             if (File.Exists(_serverConfig.CeDiImportItemsFilePath))
             {
                 var fi = new FileInfo(_serverConfig.CeDiImportItemsFilePath);
-                allfiles = Directory.GetFiles(fi.DirectoryName, "*.var");
+                varFiles = Directory.GetFiles(fi.DirectoryName, "*.var");
                 importVeltatecItems(_serverConfig.CeDiImportItemsFilePath);
             }
             else
@@ -223,13 +223,13 @@ namespace Server.SF_CeDiManager
                 if (Directory.Exists(_serverConfig.CeDiImportItemsFilePath))
                 {
                     var filesCas = Directory.GetFiles(_serverConfig.CeDiImportItemsFilePath, "*.cas");
-                    allfiles = Directory.GetFiles(_serverConfig.CeDiImportItemsFilePath, "*.var");
+                    varFiles = Directory.GetFiles(_serverConfig.CeDiImportItemsFilePath, "*.var");
                     foreach (var file in filesCas)
                         importVeltatecItems(file);
                 }
             }
 
-            foreach (var file in allfiles)
+            foreach (var file in varFiles)
                 importVeltatecItemsCesta(file);
 
 

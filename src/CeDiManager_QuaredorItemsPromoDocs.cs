@@ -26,7 +26,7 @@ namespace Server.SF_CeDiManager
                 var lines = File.ReadAllLines(fileName).ToList();
 
                 var errors = new List<string>();
-                var quaredorPXSItems = new List<Common.Model.Imports.ImportItemModel>();
+                var quaredorItems = new List<Common.Model.Imports.ImportItemModel>();
 
                 foreach (var line in lines)
                 {
@@ -54,7 +54,7 @@ namespace Server.SF_CeDiManager
 
                         // Price and cost are in cents: "0000150" gives 1.50. A parsed rate of
                         // exactly 0.99 is stored as 0.
-                        quaredorPXSItems.Add(new Common.Model.Imports.ImportItemModel()
+                        quaredorItems.Add(new Common.Model.Imports.ImportItemModel()
                         {
                             DateImport = DateTime.Now,
                             ImportState = _serverConfig.CeDiAutoImport ? ImportState.Autocomplete : ImportState.Pending,
@@ -86,7 +86,7 @@ namespace Server.SF_CeDiManager
 
                 // All parsed lines are saved in one call, even when some lines failed. A failed
                 // save adds a single error for the whole file.
-                if (!_dbItems.AddOrUpdateImportModel(quaredorPXSItems.ToArray()))
+                if (!_dbItems.AddOrUpdateImportModel(quaredorItems.ToArray()))
                     errors.Add($"{DateTime.Now.ToString("G")} - {fileName} - Error insert.");
 
                 // The steps run in a set order. The event is recorded, then the file is moved to
@@ -139,7 +139,7 @@ namespace Server.SF_CeDiManager
                 var lines = File.ReadAllLines(fileName).ToList();
 
                 var errors = new List<string>();
-                var quaredorPXSItems = new List<Common.Model.Imports.ImportPromoModel>();
+                var quaredorPromos = new List<Common.Model.Imports.ImportPromoModel>();
 
                 foreach (var line in lines)
                 {
@@ -156,7 +156,7 @@ namespace Server.SF_CeDiManager
                         var promoCode = $"{PromoType.Price}_{fromDate.ToString("ddMMyy")}_{toDate.ToString("ddMMyy")}";
                         // The code joins the type name and both dates as ddMMyy, so promotions of
                         // one type with the same range share a code.
-                        quaredorPXSItems.Add(new Common.Model.Imports.ImportPromoModel()
+                        quaredorPromos.Add(new Common.Model.Imports.ImportPromoModel()
                         {
                             DateImport = DateTime.Now,
                             ImportState = _serverConfig.CeDiAutoImport ? ImportState.Autocomplete : ImportState.Pending,
@@ -181,7 +181,7 @@ namespace Server.SF_CeDiManager
                         toDate = new DateTime(2000 + line.Substring(75, 2).ToInt(), line.Substring(72, 2).ToInt(), line.Substring(69, 2).ToInt());
                         //Caducidad
                         promoCode = $"{PromoType.Maturity}_{fromDate.ToString("ddMMyy")}_{toDate.ToString("ddMMyy")}";
-                        quaredorPXSItems.Add(new Common.Model.Imports.ImportPromoModel()
+                        quaredorPromos.Add(new Common.Model.Imports.ImportPromoModel()
                         {
                             DateImport = DateTime.Now,
                             ImportState = _serverConfig.CeDiAutoImport ? ImportState.Autocomplete : ImportState.Pending,
@@ -206,7 +206,7 @@ namespace Server.SF_CeDiManager
                     }
                 }
 
-                if (!_dbItems.AddOrUpdateImportModel(quaredorPXSItems.ToArray()))
+                if (!_dbItems.AddOrUpdateImportModel(quaredorPromos.ToArray()))
                     errors.Add($"{DateTime.Now.ToString("G")} - {fileName} - Error insert.");
 
                 FileInfo file = new FileInfo(fileName);
@@ -248,7 +248,7 @@ namespace Server.SF_CeDiManager
                 var lines = File.ReadAllLines(fileName).ToList();
 
                 var errors = new List<string>();
-                var quaredorPXSItems = new List<Common.Model.Imports.ImportDocumentModel>();
+                var quaredorDocuments = new List<Common.Model.Imports.ImportDocumentModel>();
 
                 foreach (var line in lines)
                 {
@@ -261,7 +261,7 @@ namespace Server.SF_CeDiManager
                         // "000123" becomes "123". The date is six contiguous digits, year first.
                         // Quantity is in hundredths ("00000250" gives 2.5), price is in cents, and
                         // the two-digit VAT field is a percentage ("21" gives 0.21).
-                        quaredorPXSItems.Add(new Common.Model.Imports.ImportDocumentModel()
+                        quaredorDocuments.Add(new Common.Model.Imports.ImportDocumentModel()
                         {
                             DateImport = DateTime.Now,
                             ImportState = ImportState.Pending,
@@ -284,7 +284,7 @@ namespace Server.SF_CeDiManager
                     }
                 }
 
-                if (!_dbItems.AddOrUpdateImportModel(quaredorPXSItems.ToArray()))
+                if (!_dbItems.AddOrUpdateImportModel(quaredorDocuments.ToArray()))
                     errors.Add($"{DateTime.Now.ToString("G")} - {fileName} - Error insert.");
 
                 FileInfo file = new FileInfo(fileName);
@@ -320,7 +320,7 @@ namespace Server.SF_CeDiManager
             try
             {
                 var errors = new List<string>();
-                var quaredorPXSItems = new List<Common.Model.Imports.ImportItemModel>();
+                var quaredorItems = new List<Common.Model.Imports.ImportItemModel>();
                 var quaredorEAN = new List<Common.Model.Imports.ImportBarcodeModel>();
 
                 // This try wraps the whole row loop, so the first bad row stops reading the sheet.
@@ -370,7 +370,7 @@ namespace Server.SF_CeDiManager
 
                         // Any rate of 0.99 or more is stored as zero.
                         if (item.VatValue >= 0.99) item.VatValue = 0;
-                        quaredorPXSItems.Add(item);
+                        quaredorItems.Add(item);
 
                         var barcode = new Common.Model.Imports.ImportBarcodeModel()
                         {
@@ -403,7 +403,7 @@ namespace Server.SF_CeDiManager
                 
                 // Items and barcodes are saved in separate calls. A failure in one does not stop
                 // the other, and each adds its own error line.
-                if (!_dbItems.AddOrUpdateImportModel(quaredorPXSItems.ToArray()))
+                if (!_dbItems.AddOrUpdateImportModel(quaredorItems.ToArray()))
                     errors.Add($"{DateTime.Now.ToString("G")} - {fileName} - Error insert Item.");
                 if (!_dbItems.AddOrUpdateImportModel(quaredorEAN.ToArray()))
                     errors.Add($"{DateTime.Now.ToString("G")} - {fileName} - Error insert Barcodes.");

@@ -33,7 +33,7 @@ namespace Server.SF_CeDiManager
 
                 var ls = File.ReadAllLines(filePath).ToList();
                 var errors = new List<string>();
-                var pv = new Dictionary<string, List<string>>();
+                var baskets = new Dictionary<string, List<string>>();
                 var importModels = new List<ImportItemModel>();
                 string codCesta = "";
 
@@ -92,12 +92,12 @@ namespace Server.SF_CeDiManager
                                 // Entries are keyed by basket code, so a P code that appears twice
                                 // merges its chunks into one list instead of creating a second
                                 // entry.
-                                if (!pv.ContainsKey(codCesta))
+                                if (!baskets.ContainsKey(codCesta))
                                 {
-                                    pv.Add(codCesta, new List<string>());
+                                    baskets.Add(codCesta, new List<string>());
                                 }
 
-                                pv[codCesta].Add(rankingRelated);
+                                baskets[codCesta].Add(rankingRelated);
                             }
 
                             // The code is cleared after one F line, so each P applies only to the
@@ -124,13 +124,13 @@ namespace Server.SF_CeDiManager
 
                 // One import record is built per basket code. SupplierId falls back to 0 when the
                 // configuration has none.
-                foreach (var deliver in pv)
+                foreach (var basket in baskets)
                 {
                     importModels.Add(new ImportItemModel
                     {
                         ImportType = ImportType.CEDIIG,
-                        Reference = deliver.Key,
-                        Ingredients1 = deliver.Value.ToStringable(','),
+                        Reference = basket.Key,
+                        Ingredients1 = basket.Value.ToStringable(','),
                         SupplierId = _serverConfig.CeDiSupplierId ?? 0
                     });
                 }
@@ -271,15 +271,15 @@ namespace Server.SF_CeDiManager
 
                             var quantity = linea.Substring(14, 6).Trim().Replace(",", ".");
                             int? intQuantity = null;
-                            var dblQuantityIng = 0d;
+                            var decimalQuantity = 0d;
 
                             // A decimal quantity must be exactly two digits, a separator and three
                             // decimals. "12,500" becomes "12.500", which gives 12 + 500/1000 =
                             // 12.5.
                             if (quantity.Contains('.'))
                             {
-                                dblQuantityIng += quantity.Substring(0, 2).Trim().ToIntOrNull() ?? 0;
-                                dblQuantityIng += (quantity.Substring(3, 3).Trim().ToIntOrNull() ?? 0) / 1000d;
+                                decimalQuantity += quantity.Substring(0, 2).Trim().ToIntOrNull() ?? 0;
+                                decimalQuantity += (quantity.Substring(3, 3).Trim().ToIntOrNull() ?? 0) / 1000d;
                             }
                             else
                             {
@@ -315,7 +315,7 @@ namespace Server.SF_CeDiManager
 
                             if (causaleAddebito)
                             {
-                                dblQuantityIng = -dblQuantityIng;
+                                decimalQuantity = -decimalQuantity;
                                 // A null integer quantity stays null when negated.
                                 intQuantity = -intQuantity;
                             }
@@ -335,7 +335,7 @@ namespace Server.SF_CeDiManager
                                 DocumentNumber = noDoc,
                                 Reference = itemCode,
                                 VatValue = vat,
-                                Quantity = dblQuantityIng != 0 ? dblQuantityIng : intQuantity ?? 0,
+                                Quantity = decimalQuantity != 0 ? decimalQuantity : intQuantity ?? 0,
                                 Price = Math.Round(price.ToInt() / 1000d, 3),
                                 RowNumber = rowNumber++,
                                 CediCode = cedicode

@@ -58,7 +58,7 @@ namespace Server.SF_CeDiManager
                 }
 
                 var info = new System.IO.FileInfo(filePath);
-                var result = new List<string>();
+                var errors = new List<string>();
                 var importItem = new List<ImportItemModel>();
                 var importBarcode = new List<ImportBarcodeModel>();
                 var importPromo = new List<ImportPromoModel>();
@@ -72,7 +72,7 @@ namespace Server.SF_CeDiManager
                 string parentMain = "";
                 // These literals are compared with text decoded as Windows-1252, so the file
                 // encoding at the ReadAllLines call must stay in step with them.
-                string[] spesh = { "F%", "Fœ" };
+                string[] fidelityPromoCodes = { "F%", "Fœ" };
 
                 using (DatabaseEntities db = new DatabaseEntities(true, 180))
                 {
@@ -138,8 +138,8 @@ namespace Server.SF_CeDiManager
                                     // Money fields hold thousandths of a euro, so "0000001990" is
                                     // 1.99.
                                     double valuePromo = (line.Substring(94, 10).Trim().ToDouble() / 1000);
-                                    int iVaRateID = line.Substring(104, 2).ToIntOrNull() ?? 22;
-                                    iva = Math.Round(iVaRateID / 100.0, 2);
+                                    int vatPercent = line.Substring(104, 2).ToIntOrNull() ?? 22;
+                                    iva = Math.Round(vatPercent / 100.0, 2);
 
                                     // Only VAT rates of 0, 4, 10 and 22 percent are kept, and
                                     // anything else becomes 22 percent. A field of "05" gives 0.05
@@ -209,7 +209,7 @@ namespace Server.SF_CeDiManager
                                     else
                                         dateExpirePrice = DateTime.ParseExact(dStatusNew, "yyMMdd", null);
 
-                                    var uM = EnumHelper.GetUMsAttribute(um);
+                                    var umAttribute = EnumHelper.GetUMsAttribute(um);
 
                                     // The brand is the first word of the description, or empty
                                     // when the description is empty.
@@ -269,7 +269,7 @@ namespace Server.SF_CeDiManager
                                             UM = um,
                                             Brand = brand,
                                             Weight = weight,
-                                            Volume = uM.IsVolume ? weight : 0,
+                                            Volume = umAttribute.IsVolume ? weight : 0,
                                             ItemState = statusEAN != "A" ? Common.Enum.ItemsState.Sale : Common.Enum.ItemsState.Hide,
                                         };
 
@@ -335,7 +335,7 @@ namespace Server.SF_CeDiManager
                                         //insert sconto
                                         bool promoInsertato = false;
                                         //Controllo se la promo è nella lista delle promo da non inserire questo perchè F% viene messa in un articolo che non è l'articolo trigger
-                                        if (!spesh.Contains(fullCodeTypeProm_tedesco))
+                                        if (!fidelityPromoCodes.Contains(fullCodeTypeProm_tedesco))
                                         {
                                             // A percent or euro sub-code stages a standard promo
                                             // at listPrice and sets promoInsertato, which keeps
@@ -750,7 +750,7 @@ namespace Server.SF_CeDiManager
                             // Each failed line is logged with the time in the current culture's
                             // "G" format, the raw line text and the exception message, and
                             // processing continues with the next line.
-                            result.Add(DateTime.Now.ToString("G") + " - " + line + " - " + ex.Message + " ");
+                            errors.Add(DateTime.Now.ToString("G") + " - " + line + " - " + ex.Message + " ");
                         }
 
                     }
@@ -758,13 +758,13 @@ namespace Server.SF_CeDiManager
                     // The three staging calls run independently. A failure in one adds a line to
                     // the error log, but the others still run and the file is still archived.
                     if (!_dbItems.AddOrUpdateImportModel(importItem.ToArray()))
-                        result.Add(DateTime.Now.ToString("G") + " - " + filePath + " - Error insert Item.");
+                        errors.Add(DateTime.Now.ToString("G") + " - " + filePath + " - Error insert Item.");
 
                     if (!_dbItems.AddOrUpdateImportModel(importBarcode.ToArray()))
-                        result.Add(DateTime.Now.ToString("G") + " - " + filePath + " - Error insert Barcode.");
+                        errors.Add(DateTime.Now.ToString("G") + " - " + filePath + " - Error insert Barcode.");
 
                     if (!_dbItems.AddOrUpdateImportModel(importPromo.ToArray()))
-                        result.Add(DateTime.Now.ToString("G") + " - " + filePath + " - Error insert Promo.");
+                        errors.Add(DateTime.Now.ToString("G") + " - " + filePath + " - Error insert Promo.");
 
                     Directory.CreateDirectory(info.DirectoryName + "\\PV_OLD");
                     // The archive name carries the minute only. A second file with the same name
@@ -779,9 +779,9 @@ namespace Server.SF_CeDiManager
                     _iDbEvent.AddOrUpdateEvent(new EventModel()
                     {
                         HeaderKey = "DocImportedHeader",
-                        HeaderParams = new string[] { info.Name, result.Count.ToString() },
-                        BodyKey = result.Count > 0 ? "DocImportedBody" : "DocImportedHeader",
-                        BodyParams = result.Count > 0 ? new string[] { info.Name, result.Count.ToString(), errorLogs } : new string[] { info.Name, result.Count.ToString() },
+                        HeaderParams = new string[] { info.Name, errors.Count.ToString() },
+                        BodyKey = errors.Count > 0 ? "DocImportedBody" : "DocImportedHeader",
+                        BodyParams = errors.Count > 0 ? new string[] { info.Name, errors.Count.ToString(), errorLogs } : new string[] { info.Name, errors.Count.ToString() },
                         Priority = Priority.Medium,
                         Checked = false,
                         Timestamp = DateTime.Now,
@@ -794,9 +794,9 @@ namespace Server.SF_CeDiManager
                         File.Move(fileExt, infoExt.DirectoryName + "\\PV_OLD\\" + infoExt.Name + "_ing_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old");
                     }
 
-                    if (result.Count > 0)
+                    if (errors.Count > 0)
                     {
-                        File.AppendAllLines(errorLogs, result);
+                        File.AppendAllLines(errorLogs, errors);
                     }
                 }
             }
