@@ -49,13 +49,13 @@ namespace Server.SF_CeDiManager
 
             if (File.Exists(_serverConfig.CeDiImportPromoFilePath))
             {
-                importFenvavelPromo(_serverConfig.CeDiImportPromoFilePath);
+                importCdsPromo(_serverConfig.CeDiImportPromoFilePath);
             }
             else if (Directory.Exists(_serverConfig.CeDiImportPromoFilePath))
             {
                 foreach (var path in Directory.GetFiles(_serverConfig.CeDiImportPromoFilePath, "*.txt"))
                 {
-                    importFenvavelPromo(path);
+                    importCdsPromo(path);
                 }
             }
 
@@ -65,13 +65,13 @@ namespace Server.SF_CeDiManager
 
             if (File.Exists(_serverConfig.CeDiImportDocumentsFilePath))
             {
-                importFenvavelDocs(_serverConfig.CeDiImportDocumentsFilePath);
+                importCdsDocs(_serverConfig.CeDiImportDocumentsFilePath);
             }
             else if (Directory.Exists(_serverConfig.CeDiImportDocumentsFilePath))
             {
                 foreach (var path in Directory.GetFiles(_serverConfig.CeDiImportDocumentsFilePath, "*.txt"))
                 {
-                    importFenvavelDocs(path);
+                    importCdsDocs(path);
                 }
             }
 

@@ -19,7 +19,7 @@ namespace Server.SF_CeDiManager
         /// Prize record plus one record chosen by the code in e. Shorter lines go to the error
         /// list.
         /// </summary>
-        private void importFenvavelPromo(string filePath)
+        private void importCdsPromo(string filePath)
         {
             try
             {
@@ -252,7 +252,7 @@ namespace Server.SF_CeDiManager
         /// 163. Other lengths go to the error list. Parsed lines whose first field is not B are
         /// dropped without an error.
         /// </summary>
-        private void importFenvavelDocs(string filePath)
+        private void importCdsDocs(string filePath)
         {
             try
             {
