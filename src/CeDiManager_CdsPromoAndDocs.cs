@@ -231,13 +231,13 @@ namespace Server.SF_CeDiManager
                 // The archive name has minute resolution. File.Move throws on an existing target,
                 // and the outer catch then leaves the source in place without writing the error
                 // file.
-                var f2 = fileInfo.DirectoryName + "\\OF_OLD\\" + fileInfo.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old";
-                File.Move(filePath, f2);
+                var archivePath = fileInfo.DirectoryName + "\\OF_OLD\\" + fileInfo.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old";
+                File.Move(filePath, archivePath);
 
                 // The error file stays next to the input and is appended to, so entries accumulate
                 // across runs.
                 if (error.Count > 0)
-                    File.AppendAllLines(filePath + ".error", error);
+                    File.AppendAllLines(errorFileName, error);
 
                 return;
             }
@@ -369,10 +369,10 @@ namespace Server.SF_CeDiManager
                 });
 
                 Directory.CreateDirectory(fileInfo.DirectoryName + "\\BH_OLD");
-                var f2 = fileInfo.DirectoryName + "\\BH_OLD\\" + fileInfo.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old";
+                var archivePath = fileInfo.DirectoryName + "\\BH_OLD\\" + fileInfo.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old";
                 // The archive name has minute resolution. File.Move throws on an existing target,
                 // and the source then stays in place with no error file written.
-                File.Move(filePath, f2);
+                File.Move(filePath, archivePath);
                 if (error.Count > 0)
                     File.AppendAllLines(errorFileName, error);
 

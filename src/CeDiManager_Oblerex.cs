@@ -595,8 +595,8 @@ namespace Server.SF_CeDiManager
                 // one minute makes File.Move throw. The outer catch then logs it, and no event or
                 // error file is written, although the staged data is already saved.
                 Directory.CreateDirectory(f.DirectoryName + "\\PV_OLD");
-                var filePathN = f.DirectoryName + "\\PV_OLD\\" + f.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old";
-                File.Move(filePath, filePathN);
+                var archivePath = f.DirectoryName + "\\PV_OLD\\" + f.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old";
+                File.Move(filePath, archivePath);
                 // Built from the original path, so the error file sits beside the incoming file,
                 // not in PV_OLD. It is appended, so errors from repeated runs accumulate.
                 var filePathError = filePath + ".error";

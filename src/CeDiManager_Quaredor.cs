@@ -144,8 +144,8 @@ namespace Server.SF_CeDiManager
                 // The archive name has minute resolution. File.Move throws if that name already
                 // exists, and the outer catch then leaves the source in place and writes no error
                 // file.
-                var f2 = fileInfo.DirectoryName + "\\EC_OLD\\" + fileInfo.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old";
-                File.Move(fileName, f2);
+                var archivePath = fileInfo.DirectoryName + "\\EC_OLD\\" + fileInfo.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".old";
+                File.Move(fileName, archivePath);
                 // The error file sits next to the input under its original name and is appended
                 // to, so it collects entries across runs.
                 if (error.Count > 0)
